@@ -51,7 +51,7 @@ public partial class App : Application
         // --lang overrides the saved choice for this run (tests and demos).
         var l = Array.IndexOf(args, "--lang");
         // A trailing "--lang" with no value falls back to the saved language.
-        Localizer.Init(l >= 0 && l + 1 < args.Length ? args[l + 1] : Settings.Current.Language);
+        L.Init(l >= 0 && l + 1 < args.Length ? args[l + 1] : Settings.Current.Language);
 
         GalroRio.Licensing.License.Init(null);
         var win = new MainWindow(args);

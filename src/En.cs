@@ -1,7 +1,7 @@
 namespace GalroRio;
 
 /// <summary>ข้อความภาษาอังกฤษคู่กับข้อความภาษาไทย — หนึ่งไทยหนึ่งอังกฤษ</summary>
-public static class En
+public static class EnglishStrings
 {
     // รูปแบบเอกสารกับ ภาษาของเอกสาร (ไทย / อังกฤษ / อิงลูกค้า)
     // Document format and Document language (Thai / English / by customer)

@@ -7,7 +7,7 @@ namespace GalroRio;
 /// Thai stays the source language, so an untranslated string degrades to Thai
 /// rather than to a blank.
 /// </summary>
-public static class Localizer
+public static class L
 {
     /// <summary>
     /// The table is built on first lookup or Count, so Thai runs normally never build it.
@@ -21,7 +21,7 @@ public static class Localizer
     public static void Init(string language) => English = language == "en";
 
     /// <summary>Translate a Thai string. Unknown text passes through unchanged.</summary>
-    public static string Translate(string thai)
+    public static string T(string thai)
     {
         if (!English || string.IsNullOrEmpty(thai)) return thai;
         return Table.TryGetValue(thai, out var en) ? en : thai;
@@ -31,8 +31,8 @@ public static class Localizer
     /// A Thai key and its English value must carry the same {n} placeholders. Numbers and dates are
     /// formatted in the current culture.
     /// </summary>
-    public static string FormatText(string thai, params object[] args) =>
-        string.Format(System.Globalization.CultureInfo.CurrentCulture, Translate(thai), args);
+    public static string F(string thai, params object?[] args) =>
+        string.Format(System.Globalization.CultureInfo.CurrentCulture, T(thai), args);
 
     /// <summary>The catalogue, for tests that assert full coverage.</summary>
     public static int Count => Table.Count;
@@ -71,5 +71,5 @@ public sealed class TrExtension : MarkupExtension
     /// The text is resolved each time the markup is loaded. The language is fixed for the process,
     /// which is why switching it restarts the app.
     /// </summary>
-    public override object ProvideValue(IServiceProvider serviceProvider) => Localizer.Translate(Text);
+    public override object ProvideValue(IServiceProvider serviceProvider) => L.T(Text);
 }

@@ -740,7 +740,7 @@ internal static class SelfTest
         JsonArray ops =
         [
             PatchOps.Text(desc, "รายการสินค้า"),
-            PatchOps.Style(desc, new() { ["color"] = "#C00000", ["font-weight"] = "bold" }),
+            PatchOps.Style(desc, new Dictionary<string, string> { ["color"] = "#C00000", ["font-weight"] = "bold" }),
         ];
         // The outline shows unsaved changes, so check it found them.
         var changed = await odoo.OutlineAsync(key, ops);

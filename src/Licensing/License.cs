@@ -412,6 +412,37 @@ public static partial class License
         if (DateTime.Now - state.LastUpdateCheck > TimeSpan.FromHours(3)) await CheckForUpdateAsync();
     }
 
+    /// <summary>
+    /// Rechecks a licensed install with the server. A new token in the answer is verified and
+    /// stored as activation does; a refusal drops the token and tells the user; offline changes
+    /// nothing.
+    /// </summary>
+    private static async Task CheckAsync(Action<string, string, Action?> notify, Action openLicense)
+    {
+        if (Info is null || state.Token is null) return;
+        try
+        {
+            var r = await PostAsync("check", new { product = Product, sn = Info.Sn, machine = MachineId, token = state.Token });
+            if (r.TryGetProperty("ok", out var ok) && ok.GetBoolean())
+            {
+                if (r.TryGetProperty("token", out var t) && t.GetString() is { Length: > 0 } fresh && fresh != state.Token)
+                    Accept(fresh, Info.Sn);
+                else { state.LastCheck = DateTime.Now; Evaluate(); Save(); }
+                return;
+            }
+            var message = ServerMessage(r);
+            Log.Info("check refused " + Mask(Info.Sn));
+            state.Token = null;
+            Evaluate();
+            Save();
+            notify(L.F("ไลเซนส์ใช้งานไม่ได้แล้ว: {0}", message), L.T("ดูรายละเอียด"), openLicense);
+        }
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException or JsonException or InvalidOperationException)
+        {
+            Log.Info("check: " + e.Message);
+        }
+    }
+
     /// <summary>Asks the server for the latest release now. <see cref="Newer"/> is set only
     /// on a strictly higher version; returns null when the server cannot be reached.</summary>
     public static async Task<UpdateInfo?> CheckForUpdateAsync()

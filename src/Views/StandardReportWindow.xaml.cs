@@ -451,7 +451,7 @@ internal sealed class StandardReportWindow : Window
         var label = Box("", "StdFieldLabel", L.T("คำนำหน้า (ไม่บังคับ) เช่น เลขผู้เสียภาษี:"));
         var format = new ComboBox { Height = 28, Margin = new Thickness(0, 6, 0, 0) };
         format.Items.Add(new ComboBoxItem { Content = L.T("รูปแบบตาม Odoo"), Tag = "" });
-        foreach (var (tag, rule) in Names.Formats.Where(f => f.Tag != "text"))
+        foreach (var (tag, rule) in Names.Formats.Where(f => f.Code != "text"))
             format.Items.Add(new ComboBoxItem { Content = rule, Tag = tag });
         format.SelectedIndex = 0;
         actions.Children.Add(format);

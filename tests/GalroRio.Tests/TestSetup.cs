@@ -1,0 +1,11 @@
+using System.Runtime.CompilerServices;
+
+namespace GalroRio.Tests;
+
+/// <summary>Every test keeps the designer's saved state in a temporary folder of its own run.</summary>
+internal static class TestSetup
+{
+    [ModuleInitializer]
+    internal static void Init() =>
+        Paths.Data = Path.Combine(Path.GetTempPath(), "galrorio-tests-" + Environment.ProcessId);
+}
