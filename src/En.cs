@@ -47,6 +47,7 @@ public static class EnglishStrings
         ("รวมท้ายตาราง", "Sum at the end"), ("ลำดับ", "No."),
         // รูปแบบเอกสาร
         ("ใบวางบิล", "Billing note"), ("ใบลดหนี้ / ใบกำกับภาษี", "Credit note / tax invoice"),
+        ("ใบเพิ่มหนี้ / ใบกำกับภาษี", "Debit note / tax invoice"),
         ("ใบสำคัญรับ / จ่าย / ทั่วไป", "Receipt / payment / journal voucher"),
         ("รายงานภาษีขาย", "Output VAT report"), ("รายงานภาษีซื้อ", "Input VAT report"),
         ("ใบแนบ ภ.ง.ด.53", "PND 53 attachment"), ("ใบแนบ ภ.ง.ด.3", "PND 3 attachment"),
