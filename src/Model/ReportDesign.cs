@@ -10,11 +10,13 @@ namespace GalroRio.Model;
 /// </summary>
 internal sealed class ReportDesign
 {
-    /// <summary>Json.Options with snake_case names and no nulls written.</summary>
+    /// <summary>Json.Options with snake_case names, no nulls and nothing computed written.</summary>
     public static readonly JsonSerializerOptions JsonOptions = new(Json.Options)
     {
         PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower,
         DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+        // What is computed from the settings (Item.IsLine) is not a setting of its own.
+        IgnoreReadOnlyProperties = true,
     };
 
     public string Name { get; set; } = "";
