@@ -1,0 +1,32 @@
+using GalroRio.Data;
+using GalroRio.Stubs;
+
+namespace GalroRio.Tests;
+
+public class LibraryTests
+{
+    [Fact]
+    public async Task Library_OnlineThenFromCache()
+    {
+        var server = StubServer.StartOnFreePort();
+        Environment.SetEnvironmentVariable("OBRD_LIBRARY_URL", server.Url + "library.json");
+        try
+        {
+            // Online: the template for a newer app and the broken one are left out.
+            var (items, online) = await Library.GetAsync();
+            Assert.True(online);
+            Assert.Equal(["01-tax-invoice", "lib-delivery-note"], items.Select(t => t.Key));
+            Assert.Equal("lib-delivery-note", Assert.Single(items, t => !t.Bundled).Key);
+
+            server.Dispose();
+            (items, online) = await Library.GetAsync();
+            Assert.False(online);
+            Assert.Equal(["01-tax-invoice", "lib-delivery-note"], items.Select(t => t.Key));
+        }
+        finally
+        {
+            server.Dispose();
+            Environment.SetEnvironmentVariable("OBRD_LIBRARY_URL", null);
+        }
+    }
+}
