@@ -132,7 +132,7 @@ public static class EnglishStrings
         ("ไฟล์ไลเซนส์ (*.lic)|*.lic|ทุกไฟล์ (*.*)|*.*", "License files (*.lic)|*.lic|All files (*.*)|*.*"),
         ("ยกเลิกการใช้งาน SN บนเครื่องนี้?\n\nเครื่องนี้จะเชื่อมต่อ Odoo ไม่ได้ (ถ้าหมดช่วงทดลองแล้ว) และนำ SN ไปเปิดใช้งานบนเครื่องอื่นได้ทันที — ต้องต่ออินเทอร์เน็ต",
          "Deactivate the SN on this computer?\n\nThis computer will no longer connect to Odoo (once the trial is over), and the SN can be activated on another computer right away — needs an internet connection"),
-        ("ที่อยู่ดาวน์โหลดไม่ใช่ของ garnotra.co.th: {0}", "The download address is not on garnotra.co.th: {0}"),
+        ("ที่อยู่ดาวน์โหลดไม่ใช่ของ reports.example: {0}", "The download address is not on reports.example: {0}"),
         ("ดาวน์โหลดตัวติดตั้งไม่ครบ — ลองใหม่อีกครั้ง", "The installer download is incomplete — please try again"),
     ];
 

@@ -1167,7 +1167,7 @@ sealed class MainWindow : Window
         if (odoo != null)
         {
             // This blocks the UI thread until the model list arrives.
-            try { models = odoo.ModelsAsync().GetAwaiter().GetResult(); }
+            try { models = Task.Run(() => odoo.ModelsAsync()).GetAwaiter().GetResult(); }
             catch (Exception ex) { Ui.Warn(ex); return null; }
         }
         else

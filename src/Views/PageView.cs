@@ -87,6 +87,18 @@ sealed class PageView : Canvas
 
     static Brush Frozen(Brush b) { b.Freeze(); return b; }
 
+    public PageView()
+    {
+        // A blank design until SetDesign hands over the real one, so a zoom set before that has a
+        // page to draw on.
+        design = new ReportDesign();
+        // Fields dragged from the field tree are dropped here; the page takes focus for the
+        // arrow keys and Esc.
+        AllowDrop = true;
+        Focusable = true;
+        RequestBringIntoView += SuppressBringIntoView;
+    }
+
     public ReportDesign Design
     {
         get => design;
