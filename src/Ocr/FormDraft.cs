@@ -121,15 +121,15 @@ internal static class FormDraft
     }
 
     /// <summary>The blanks on a line's band of the picture, left to right, in pixels. A column of the
-    /// band whose ink is less than a fifth of the band high and lies in its lower half is a dot or a
-    /// piece of a rule; any other ink is a letter. Pieces no further than half a band height apart
+    /// band whose ink is less than a fifth of the band high and lies below the middle of the line's
+    /// ink, from the top of its letters to the bottom of its lowest mark, is a dot or a piece of a
+    /// rule; any other ink is a letter. Pieces no further than half a band height apart
     /// make one blank, which counts when it is at least a band height long (a 40 px band: dots 3 px
     /// high and 8 px apart, over 40 px or more).</summary>
     internal static List<Rect> Blanks(Bgra image, Rect band)
     {
         int top = Math.Max(0, (int)band.Top), bottom = Math.Min(image.Height, (int)Math.Ceiling(band.Bottom));
-        var blanks = new List<Rect>();
-        int start = -1, end = -1;   // the first and last inked column of the blank being followed
+        var ink = new (int Y0, int Y1)[image.Width + 1];
         for (var x = 0; x <= image.Width; x++)
         {
             int y0 = -1, y1 = -1;
@@ -139,9 +139,18 @@ internal static class FormDraft
                 // Dark is below half brightness on average over B, G and R.
                 if (image.Pixels[i] + image.Pixels[i + 1] + image.Pixels[i + 2] < 384) { if (y0 < 0) y0 = y; y1 = y; }
             }
+            ink[x] = (y0, y1);
+        }
+        var inked = ink.Where(c => c.Y0 >= 0).ToList();
+        var middle = inked.Count == 0 ? 0 : (inked.Min(c => c.Y0) + inked.Max(c => c.Y1)) / 2.0;
+        var blanks = new List<Rect>();
+        int start = -1, end = -1;   // the first and last inked column of the blank being followed
+        for (var x = 0; x <= image.Width; x++)
+        {
+            var (y0, y1) = ink[x];
             // A column without ink is a gap, measured when the next ink comes.
             if (y0 < 0 && x < image.Width) continue;
-            var piece = y0 >= 0 && y1 - y0 + 1 < band.Height / 5 && (y0 + y1) / 2.0 >= band.Top + band.Height / 2;
+            var piece = y0 >= 0 && y1 - y0 + 1 < band.Height / 5 && (y0 + y1) / 2.0 >= middle;
             if (piece && start >= 0 && x - end <= band.Height / 2) { end = x; continue; }
             // A letter, a wide gap or the picture's edge ends the blank being followed.
             if (start >= 0 && end - start + 1 >= band.Height) blanks.Add(new Rect(start, band.Top, end - start + 1, band.Height));

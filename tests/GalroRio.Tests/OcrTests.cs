@@ -14,11 +14,12 @@ public class OcrTests
     /// the dots inked from x 129 to 285 and the rule from 332 to 419.</summary>
     static readonly Bgra Picture = Read("form.pgm.gz");
 
-    /// <summary>The picture's lines, read once by the recogniser built as FormOcr builds it, from
-    /// the models embedded in the program.</summary>
-    static readonly Lazy<List<OcrLine>> Lines = new(() =>
-        ((TextRecognizer)typeof(FormOcr).GetMethod("Load", BindingFlags.NonPublic | BindingFlags.Static)!
-            .Invoke(null, null)!).Recognize(Picture));
+    /// <summary>The recogniser built as FormOcr builds it, from the models embedded in the program.</summary>
+    static readonly Lazy<TextRecognizer> Recognizer = new(() =>
+        (TextRecognizer)typeof(FormOcr).GetMethod("Load", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null)!);
+
+    /// <summary>The picture's lines, read once.</summary>
+    static readonly Lazy<List<OcrLine>> Lines = new(() => Recognizer.Value.Recognize(Picture));
 
     /// <summary>A gzipped 8-bit grey PGM ("P5 W H 255", then the pixels) as Bgra.</summary>
     static Bgra Read(string name)
@@ -86,6 +87,19 @@ public class OcrTests
         Assert.Equal(6, kept.Count);
         Assert.Single(kept.Select(i => i.Group).Distinct());
         Assert.NotNull(kept[0].Group);
+    }
+
+    [Fact]
+    public void Make_FindsTheBaselineDotsWhateverThePageHeight()
+    {
+        // The same form 15 px higher on a page 40 px longer: the detector's box for the last line
+        // then reaches so far below it that the dots lie at the box's middle.
+        var px = new byte[Picture.Stride * 185];
+        Array.Fill(px, (byte)255);
+        Array.Copy(Picture.Pixels, 15 * Picture.Stride, px, 0, (Picture.Height - 15) * Picture.Stride);
+        var form = new Bgra(px, Picture.Width, 185, Picture.Stride);
+        var made = FormDraft.Make(form, Recognizer.Value.Recognize(form), new Size(260, 92.5), "account.move", false);
+        Assert.Equal(["o.partner_id.name", "o.partner_id.phone"], made.Select(i => i.Value));
     }
 
     [Theory]
