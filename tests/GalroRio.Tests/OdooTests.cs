@@ -87,10 +87,10 @@ public class OdooTests(OdooStub stub) : IClassFixture<OdooStub>
         Assert.Same(fields, await odoo.FieldsAsync("account.move"));
 
         // By name: every move; the printable domain leaves the journal entry out, newest first.
-        Assert.Equal(5, (await odoo.RecordsAsync("account.move")).Count);
-        Assert.Equal(["INV/2025/00002"], (await odoo.RecordsAsync("account.move", "00002")).Select(r => r.Name));
+        Assert.Equal(15, (await odoo.RecordsAsync("account.move")).Count);
+        Assert.Equal(["INV/2025/00002", "RINV/2025/00002"], (await odoo.RecordsAsync("account.move", "00002")).Select(r => r.Name));
         var printable = await odoo.RecordsAsync("account.move", domain: OdooClient.PrintableDomain("account.move"));
-        Assert.Equal([5, 3, 2, 1], printable.Select(r => r.Id));
+        Assert.Equal([15, 14, 13, 12, 11, 10, 9, 8, 7, 6, 5, 3, 2, 1], printable.Select(r => r.Id));
     }
 
     [Fact]
@@ -179,7 +179,7 @@ public class OdooTests(OdooStub stub) : IClassFixture<OdooStub>
         JsonObject all = new() { ["period"] = "all" };
         var rows = (await odoo.AnalysisResultAsync(design, all))!["rows"]!.AsArray()
             .Select(r => (r!["label"]!.ToString(), r["values"]![0]!.GetValue<double>(), r["values"]![1]!.GetValue<double>()));
-        Assert.Equal([("Acme Co., Ltd.", 8560, 1), ("บริษัท ลูกค้า หนึ่ง จำกัด", 15515, 2)], rows);
+        Assert.Equal([("Acme Co., Ltd.", 23540, 2), ("บริษัท ลูกค้า หนึ่ง จำกัด", 30495, 4), ("สมชาย ใจดี", 8774, 1)], rows);
 
         Assert.Empty((await odoo.AnalysisResultAsync(design, new() { ["period"] = "today" }))!["rows"]!.AsArray());
         var xlsx = await odoo.ExportXlsxAsync(design, all);
