@@ -69,7 +69,7 @@ public sealed class StubServer : IDisposable
         {
             "/jsonrpc" or "/web/database/list" when ctx.Request.HttpMethod == "POST" => odoo.Answer(path, Body() ?? []),
             _ when path.StartsWith(Licence.Prefix) && ctx.Request.HttpMethod == "POST" => Licence.Answer(path[Licence.Prefix.Length..], Body()),
-            "/library.json" => JsonNode.Parse(Resource("library.json")),
+            "/library.json" => Library(),
             _ => null,
         };
         if (answer is null) Send(ctx.Response, 404, "text/plain", "not found: " + path);
@@ -86,6 +86,24 @@ public sealed class StubServer : IDisposable
         res.ContentLength64 = bytes.Length;
         res.OutputStream.Write(bytes);
         res.Close();
+    }
+
+    /// <summary>The library file, its bundled entries first: the designer's own template files
+    /// (embedded from its source as Templates/KEY.obrd), each under its key and name.</summary>
+    private static JsonObject Library()
+    {
+        var library = JsonNode.Parse(Resource("library.json"))!.AsObject();
+        var bundled = Assembly.GetExecutingAssembly().GetManifestResourceNames().Where(n => n.StartsWith("Templates/")).Order().Select(n =>
+        {
+            var design = JsonNode.Parse(Resource(n))!;
+            return (JsonNode)new JsonObject
+            {
+                ["key"] = Path.GetFileNameWithoutExtension(n), ["name"] = design["name"]!.DeepClone(),
+                ["model"] = design["model"]!.DeepClone(), ["bundled"] = true, ["design"] = design,
+            };
+        });
+        library["templates"] = new JsonArray([.. bundled, .. library["templates"]!.AsArray().Select(t => t!.DeepClone())]);
+        return library;
     }
 
     /// <summary>A data file embedded in this assembly, by its file name.</summary>

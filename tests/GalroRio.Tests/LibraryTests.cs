@@ -15,13 +15,13 @@ public class LibraryTests
             // Online: the template for a newer app and the broken one are left out.
             var (items, online) = await Library.GetAsync();
             Assert.True(online);
-            Assert.Equal(["01-tax-invoice", "lib-delivery-note"], items.Select(t => t.Key));
-            Assert.Equal("lib-delivery-note", Assert.Single(items, t => !t.Bundled).Key);
+            Assert.Equal(26, items.Count);
+            Assert.Equal(["lib-delivery-note", "lib-payment-voucher", "lib-picking-list", "lib-envelope"], items.Where(t => !t.Bundled).Select(t => t.Key));
 
             server.Dispose();
             (items, online) = await Library.GetAsync();
             Assert.False(online);
-            Assert.Equal(["01-tax-invoice", "lib-delivery-note"], items.Select(t => t.Key));
+            Assert.Equal(26, items.Count);
         }
         finally
         {
