@@ -1,8 +1,11 @@
 // Stands in for the garnotra_report module inside Odoo: garnotra.report.design (designs kept with
 // their versions, company templates, real data for the canvas, previews, analysis results and
 // their Excel export) and garnotra.report.patch (edits of the standard reports, see QWeb.cs).
+using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using IronPython.Runtime.Operations;
 
 namespace GalroRio.Stubs;
 
@@ -22,11 +25,11 @@ internal sealed partial class Odoo
         })]),
         (Design, "versions") => Versions(v => Eq(v["res_id"], a[0])),
         (Design, "version_data") => Row(Get(Version), a[0]!.GetValue<int>())["data"]!.DeepClone(),
-        (Design, "sample_values") => Samples(Parse(a[0]), Get(Str(a[1])), a[2]),
-        (Design, "preview") => Convert.ToBase64String(Preview(Parse(a[0]), Get(Str(a[1])), Ids(a[2]))),
-        (Design, "preview_analysis") => Convert.ToBase64String(PreviewAnalysis(Parse(a[0]), a[1]!.AsObject())),
-        (Design, "analysis_result") => Analyse(Parse(a[0]), a[1]!.AsObject()).Json,
-        (Design, "export_xlsx") => Convert.ToBase64String(Files.Xlsx(Analyse(Parse(a[0]), a[1]!.AsObject()).Table)),
+        (Design, "sample_values") => Samples(Parse(a[0]), Get(Str(a[1])), a[2], uid),
+        (Design, "preview") => Convert.ToBase64String(Preview(Parse(a[0]), Get(Str(a[1])), Ids(a[2]), uid)),
+        (Design, "preview_analysis") => Convert.ToBase64String(PreviewAnalysis(Parse(a[0]), a[1]!.AsObject(), uid)),
+        (Design, "analysis_result") => Analyse(Parse(a[0]), a[1]!.AsObject(), uid).Json,
+        (Design, "export_xlsx") => Convert.ToBase64String(Files.Xlsx(Analyse(Parse(a[0]), a[1]!.AsObject(), uid).Table)),
         (Patch, "standard_reports") => Read(Get("ir.actions.report"), Get("ir.actions.report").Rows, ["name", "model", "report_name"]),
         (Patch, "report_templates") => ReportTemplates(a[0]!.GetValue<int>(), uid),
         (Patch, "outline") => Outline(Str(a[0]), a.Count > 1 ? a[1] as JsonArray : null),
@@ -101,51 +104,178 @@ internal sealed partial class Odoo
         })]);
     }
 
-    /// <summary>Each item's o.-path resolved on the record (the model's first without one); an
-    /// unknown field is reported for its item, other expressions are left out.</summary>
-    private JsonObject Samples(JsonObject design, Model m, JsonNode? record)
+    /// <summary>Each item's value, hidden and styled items, and the lines table's first line, on
+    /// the record (the model's first without one); an expression that fails is reported for its
+    /// item or column.</summary>
+    private JsonObject Samples(JsonObject design, Model m, JsonNode? record, int uid)
     {
         List<JsonObject> rows = Num(record) is { } id ? [Row(m, (int)id)] : [.. m.Rows.Take(1)];
-        var vars = new Dictionary<string, (Model, List<JsonObject>)> { ["o"] = (m, rows) };
+        var o = Of(m, rows);
+        var names = Names(uid, ("o", o), ("docs", o), ("copy_label", (design["copies"] as JsonArray)?.FirstOrDefault() is { } copy ? Str(copy) : ""));
+        bool bare = rows.Count == 0;
         JsonObject items = [];
-        JsonArray errors = [];
+        JsonArray errors = [], hidden = [], styled = [];
         var list = Items(design);
         for (int i = 0; i < list.Count; i++)
         {
             try
             {
-                if (Follow(Str(list[i]["value"]), vars) is { } v)
-                    items[i.ToString()] = Text(v, list[i]["format"]?.GetValue<string>());
+                if (ItemText(list[i], names, bare) is { } text) items[i.ToString()] = text;
+                if (!Visible(list[i], names, bare)) hidden.Add(i);
+                if (list[i]["style_if"]?["when"]?.GetValue<string>() is { Length: > 0 } when && PythonOps.IsTrue(Eval(when, names, bare))) styled.Add(i);
             }
             catch (OdooError e) { errors.Add(new JsonObject { ["item"] = i, ["error"] = e.Message }); }
         }
-        return new JsonObject { ["record"] = rows.Count > 0 ? Display(m, rows[0]) : null, ["items"] = items, ["errors"] = errors };
+        JsonArray? columns = null;
+        if (design["lines"] is JsonObject t && Lines(t, names) is { } lines)
+        {
+            var line = new Dictionary<string, object?>(names) { ["line"] = lines.FirstOrDefault() ?? Of(lines.Model, []) };
+            var cols = Columns(t);
+            columns = [];
+            for (int c = 0; c < cols.Count; c++)
+            {
+                try { columns.Add(Cell(cols[c], line, 0, bare || lines.Rows.Count == 0)); }
+                catch (OdooError e) { columns.Add(""); errors.Add(new JsonObject { ["column"] = c + 1, ["error"] = e.Message }); }
+            }
+        }
+        return new JsonObject
+        {
+            ["record"] = rows.Count > 0 ? Display(m, rows[0]) : null, ["items"] = items, ["errors"] = errors,
+            ["columns"] = columns, ["hidden"] = hidden, ["styled"] = styled,
+        };
     }
 
-    /// <summary>One page per record and per copy (one bare page without records), the design's
-    /// paper, each item's text or resolved value at its place. A wrong path is an error even
+    /// <summary>One page per record and per copy (one bare page without records; one document for
+    /// all records when its lines table lists the records themselves), the design's paper, each
+    /// shown item's text or value at its place and the lines table. A wrong field is an error even
     /// without records.</summary>
-    private byte[] Preview(JsonObject design, Model m, List<int> ids)
+    private byte[] Preview(JsonObject design, Model m, List<int> ids, int uid)
     {
         var items = Items(design);
-        var none = new Dictionary<string, (Model, List<JsonObject>)> { ["o"] = (m, []) };
-        items.ForEach(it => Follow(Str(it["value"]), none));
         var (w, h) = PageSize(design);
-        int copies = Math.Max(1, (design["copies"] as JsonArray)?.Count ?? 0);
-        List<List<JsonObject>> records = ids.Count > 0 ? [.. ids.Select(id => new List<JsonObject> { Row(m, id) })] : [[]];
+        List<string> copies = (design["copies"] as JsonArray)?.Select(Str).ToList() is { Count: > 0 } c ? c : [""];
+        List<JsonObject> all = [.. ids.Select(id => Row(m, id))];
+        List<List<JsonObject>> documents = all.Count == 0 || Str(design["lines"]?["field"]) == "__docs__" ? [all] : [.. all.Select(r => new List<JsonObject> { r })];
         var pages = new List<PdfPage>();
-        foreach (var rows in records)
-            for (int c = 0; c < copies; c++)
+        foreach (var rows in documents)
+            foreach (var copy in copies)
             {
                 var page = new PdfPage(w, h);
-                var vars = new Dictionary<string, (Model, List<JsonObject>)> { ["o"] = (m, rows) };
-                items.ForEach(it => Draw(page, it, Follow(Str(it["value"]), vars) is { } v ? Text(v, it["format"]?.GetValue<string>()) : null));
+                var names = Names(uid, ("o", Of(m, rows.Take(1))), ("docs", Of(m, all)), ("copy_label", copy));
+                bool bare = rows.Count == 0;
+                foreach (var it in items.Where(it => Visible(it, names, bare)))
+                    if (Str(it["type"]) == "subtable") SubTable(page, it, names, bare);
+                    else Draw(page, it, ItemText(it, names, bare));
+                if (design["lines"] is JsonObject t) DrawLines(page, t, names, bare);
                 pages.Add(page);
             }
         return Files.Pdf(pages);
     }
 
-    /// <summary>An item on a page: lines and boxes drawn, then its value, else its own text.</summary>
+    /// <summary>What an item prints: its value (a checkbox "1" when it holds, else "0"; rich text
+    /// with its {expression|format} parts filled in); null when it has none.</summary>
+    private static string? ItemText(JsonObject it, Dictionary<string, object?> names, bool bare)
+    {
+        var type = Str(it["type"]);
+        if (type == "richtext")
+            return Regex.Replace(Str(it["text"]).Replace("**", ""), @"\{([^{}|]+)(?:\|([^{}]*))?\}",
+                x => Show(Eval(x.Groups[1].Value, names, bare), x.Groups[2].Success ? x.Groups[2].Value : null));
+        if (it["value"]?.GetValue<string>() is not { Length: > 0 } expr) return null;
+        var v = Eval(expr, names, bare);
+        return type == "checkbox" ? PythonOps.IsTrue(v) ? "1" : "0" : Show(v, it["format"]?.GetValue<string>());
+    }
+
+    private static bool Visible(JsonObject it, Dictionary<string, object?> names, bool bare) =>
+        it["visible_if"]?.GetValue<string>() is not { Length: > 0 } c || PythonOps.IsTrue(Eval(c, names, bare));
+
+    private static List<JsonObject> Columns(JsonNode? table) => [.. (table?["columns"] as JsonArray ?? []).OfType<JsonObject>()];
+
+    /// <summary>A column's value on a line: "#" its number, else its expression in its format.</summary>
+    private static string Cell(JsonObject col, Dictionary<string, object?> names, int index, bool bare) => Str(col["value"]) switch
+    {
+        "#" => (index + 1).ToString(),
+        "" => "",
+        var e => Show(Eval(e, names, bare), col["format"]?.GetValue<string>()),
+    };
+
+    /// <summary>The lines of a lines table: its field's records on o (the printed records for
+    /// __docs__) that match its domain, section and note lines too when it shows them; null
+    /// without a field.</summary>
+    private Records? Lines(JsonObject t, Dictionary<string, object?> names)
+    {
+        var field = Str(t["field"]);
+        if (field.Length == 0) return null;
+        var all = field == "__docs__" ? (Records)names["docs"]! : (Records)Field((Records)names["o"]!, field);
+        var match = Search(all.Model, t["domain"] as JsonArray ?? [], all.Rows);
+        bool sections = t["sections"]?.GetValue<bool>() == true;
+        return Of(all.Model, all.Rows.Where(r => match.Contains(r) || sections && Str(r["display_type"]) is "line_section" or "line_note"));
+    }
+
+    /// <summary>The lines table: its column titles, then a row per line with each column's value at
+    /// its column (a section or note line across the row), a group's name above its lines and its
+    /// total below, as many rows as the table holds.</summary>
+    private void DrawLines(PdfPage page, JsonObject t, Dictionary<string, object?> names, bool bare)
+    {
+        if (Lines(t, names) is not { } lines) return;
+        var cols = Columns(t);
+        double[] widths = [.. cols.Select(c => Num(c["w"]) ?? 20)];
+        double x = Num(t["x"]) ?? 12, y = Num(t["y"]) ?? 80, h = Num(t["row_height"]) ?? 6.5, head = Num(t["header_height"]) ?? h, size = Num(t["font_size"]) ?? 9;
+        bool grid = t["grid"]?.GetValue<bool>() ?? true;
+        int room = (int)(Num(t["per_page"]) ?? 20), n = 0;
+        Cells(page, x, y, head, widths, [.. cols.Select(c => Str(c["title"]))], size, grid);
+        y += head;
+        void Put(double[] w, string?[] texts)
+        {
+            if (room-- <= 0) return;
+            Cells(page, x, y, h, w, texts, size, grid);
+            y += h;
+        }
+        var group = t["group"] as JsonObject;
+        var by = group?["by"]?.GetValue<string>();
+        string? total = group?["total"]?.GetValue<bool>() == false ? null : group?["field"]?.GetValue<string>();
+        foreach (var g in lines.Cast<Records>().GroupBy(l => by is { Length: > 0 } ? Show(Eval(by, new(names) { ["line"] = l }, bare)) : null))
+        {
+            if (g.Key is not null) Put([widths.Sum()], [g.Key]);
+            foreach (var line in g)
+            {
+                if (Str(line.Rows[0]["display_type"]) is "line_section" or "line_note") { Put([widths.Sum()], [Show(Field(line, "name"))]); continue; }
+                int k = n++;
+                Put(widths, [.. cols.Select(c => Cell(c, new(names) { ["line"] = line }, k, bare))]);
+            }
+            if (g.Key is null || total is not { Length: > 0 }) continue;
+            var texts = new string?[cols.Count];
+            texts[0] = group!["label"]?.GetValue<string>() ?? "Total";
+            texts[cols.FindIndex(c => Str(c["value"]) == "line." + total) is >= 0 and var at ? at : cols.Count - 1] =
+                Show(g.Sum(l => Convert.ToDouble(Field(l, total), CultureInfo.InvariantCulture)), "money");
+            Put(widths, texts);
+        }
+    }
+
+    /// <summary>A sub-table: a row per record of its value (as sub), each column's value at its
+    /// column, up to its rows.</summary>
+    private static void SubTable(PdfPage page, JsonObject it, Dictionary<string, object?> names, bool bare)
+    {
+        var cols = Columns(it);
+        double x = Num(it["x"]) ?? 0, y = Num(it["y"]) ?? 0, h = Num(it["row_height"]) ?? 5;
+        var records = (Eval(Str(it["value"]), names, bare) as Records)?.Cast<Records>().Take((int)(Num(it["max_rows"]) ?? int.MaxValue)).ToList() ?? [];
+        for (int i = 0; i < records.Count; i++)
+            Cells(page, x, y + i * h, h, [.. cols.Select(c => Num(c["w"]) ?? 20)],
+                [.. cols.Select(c => Cell(c, new(names) { ["sub"] = records[i] }, i, bare))], Num(it["font"]?["size"]) ?? 8, it["grid"]?.GetValue<bool>() ?? true);
+    }
+
+    /// <summary>One row of a table: each text at its column (a millimetre in, in the middle of the
+    /// row's height), each cell framed when the table has a grid.</summary>
+    private static void Cells(PdfPage page, double x, double y, double h, double[] widths, string?[] texts, double size, bool grid)
+    {
+        for (int i = 0; i < widths.Length; x += widths[i++])
+        {
+            if (grid) page.Box(x, y, widths[i], h);
+            if (i < texts.Length && texts[i] is { Length: > 0 } text) page.Text(x + 1, y + Math.Max(0, h - size * 25.4 / 72) / 2, size, text);
+        }
+    }
+
+    /// <summary>An item on a page: lines and boxes drawn, then its value, else its own text; an
+    /// image shows no text, a checkbox an X when it holds.</summary>
     private static void Draw(PdfPage page, JsonObject it, string? value)
     {
         double x = Num(it["x"]) ?? 0, y = Num(it["y"]) ?? 0, w = Num(it["w"]) ?? 30, h = Num(it["h"]) ?? 6;
@@ -154,6 +284,8 @@ internal sealed partial class Odoo
             case "hline": page.Line(x, y, x + w, y); break;
             case "vline": page.Line(x, y, x, y + h); break;
             case "rect" or "boxes": page.Box(x, y, w, h); break;
+            case "image": page.Box(x, y, w, h); return;
+            case "checkbox": page.Box(x, y, w, h); value = value == "1" ? "X" : ""; break;
         }
         if ((value ?? it["text"]?.GetValue<string>()) is { Length: > 0 } text)
             page.Text(x, y, Num(it["font"]?["size"]) ?? 10, text);
@@ -176,9 +308,12 @@ internal sealed partial class Odoo
 
     private sealed record Result(JsonObject Json, List<List<object>> Table);
 
-    /// <summary>The analysis model's records (its domain, the period on its date field) grouped by
-    /// its rows field, each measure summed, counted, averaged or its least or greatest taken.</summary>
-    private Result Analyse(JsonObject design, JsonObject conditions)
+    /// <summary>The analysis model's records (its domain, the period on its date field): a row per
+    /// record with its detail columns' values, else grouped by its rows field (each group of its
+    /// columns field a value column of its own, then the row's total), each measure summed,
+    /// counted, averaged or its least or greatest taken; rows in its order, past its limit summed
+    /// into one.</summary>
+    private Result Analyse(JsonObject design, JsonObject conditions, int uid)
     {
         var a = design["analysis"] as JsonObject ?? throw new OdooError("odoo.exceptions.UserError", "The design has no analysis");
         var m = Get(Str(a["model"]));
@@ -189,46 +324,94 @@ internal sealed partial class Odoo
             Need(m, df);
             rows = [.. rows.Where(r => DateOnly.TryParse(Str(r[df]).Split(' ')[0], out var d) && d >= from && d <= to)];
         }
+        if (a["detail"] is JsonObject detail) return Detail(detail, m, rows, period, uid);
         var by = a["rows"]?["field"]?.GetValue<string>();
-        var granularity = a["rows"]?["granularity"]?.GetValue<string>();
+        var across = a["columns"]?["field"]?.GetValue<string>() is { Length: > 0 } ? a["columns"] : null;
         var measures = (a["measures"] as JsonArray ?? []).Select(x => (Field: x?["field"]?.GetValue<string>() ?? "__count",
             Agg: x?["agg"]?.GetValue<string>(), Label: x?["label"]?.GetValue<string>() ?? "")).ToList();
         measures.Where(x => x.Field != "__count").ToList().ForEach(x => Need(m, x.Field));
-        List<double> Values(IEnumerable<JsonObject> g) => [.. measures.Select(x =>
+        List<double> Measures(IEnumerable<JsonObject> g) => [.. measures.Select(x =>
         {
             var v = g.Select(r => Num(r[x.Field]) ?? 0).DefaultIfEmpty();
             return x.Field == "__count" || x.Agg == "count" ? g.Count()
                 : x.Agg switch { "avg" => v.Average(), "min" => v.Min(), "max" => v.Max(), _ => v.Sum() };
         })];
-        string Key(JsonObject r)
+        string Key(JsonObject r, JsonNode group)
         {
-            var v = Follow("o." + by, new() { ["o"] = (m, [r]) })!.Value;
+            var v = Follow("o." + Str(group["field"]), new() { ["o"] = (m, [r]) })!.Value;
             var text = Text(v);
             if (v.Type is not ("date" or "datetime") || !DateTime.TryParse(text, out var d)) return text.Length > 0 ? text : "None";
-            return granularity switch
+            return group["granularity"]?.GetValue<string>() switch
             {
                 "year" => $"{d:yyyy}", "quarter" => $"{d:yyyy}-Q{(d.Month + 2) / 3}", "month" => $"{d:yyyy-MM}",
                 "week" => $"{System.Globalization.ISOWeek.GetYear(d)}-W{System.Globalization.ISOWeek.GetWeekOfYear(d):00}", _ => $"{d:yyyy-MM-dd}",
             };
         }
-        var groups = rows.GroupBy(r => by is null ? "" : Key(r)).OrderBy(g => g.Key, StringComparer.Ordinal)
-            .Select(g => (Label: g.Key, Values: Values(g))).ToList();
+        List<string> heads = across is null ? [] : [.. rows.Select(r => Key(r, across)).Distinct().Order(StringComparer.Ordinal)];
+        List<double> Values(List<JsonObject> g) => [.. heads.SelectMany(h => Measures(g.Where(r => Key(r, across!) == h))), .. Measures(g)];
+        var groups = rows.GroupBy(r => by is null ? "" : Key(r, a["rows"]!)).Select(g => (Label: g.Key, Rows: g.ToList()));
+        groups = Str(a["order"]) == "measure_desc" ? groups.OrderByDescending(g => Measures(g.Rows).FirstOrDefault()) : groups.OrderBy(g => g.Label, StringComparer.Ordinal);
+        var list = groups.ToList();
+        if (a["limit"]?.GetValue<int>() is > 0 and var limit && list.Count > limit)
+            list = [.. list.Take(limit), ("อื่น ๆ", [.. list.Skip(limit).SelectMany(g => g.Rows)])];
         var totals = Values(rows);
         var json = new JsonObject
         {
             ["period"] = period,
             ["measures"] = new JsonArray([.. measures.Select(x => (JsonNode)x.Label)]),
-            ["rows"] = new JsonArray([.. groups.Select(g => new JsonObject
+            ["columns"] = across is null ? null : new JsonArray([.. heads.Select(h => (JsonNode)h)]),
+            ["rows"] = new JsonArray([.. list.Select(g => new JsonObject
             {
                 ["label"] = g.Label,
-                ["values"] = new JsonArray([.. g.Values.Select(v => (JsonNode)v)]),
+                ["values"] = new JsonArray([.. Values(g.Rows).Select(v => (JsonNode)v)]),
             })]),
             ["totals"] = new JsonArray([.. totals.Select(v => (JsonNode)v)]),
         };
-        List<List<object>> table = [[a["rows"]?["title"]?.GetValue<string>() ?? by ?? "", .. measures.Select(x => x.Label)]];
-        table.AddRange(groups.Select(g => (List<object>)[g.Label, .. g.Values.Cast<object>()]));
+        if (across is null) json.Remove("columns");
+        List<List<object>> table = [[a["rows"]?["title"]?.GetValue<string>() ?? by ?? "",
+            .. heads.SelectMany(h => measures.Select(x => measures.Count == 1 ? h : $"{h} {x.Label}")),
+            .. measures.Select(x => across is null ? x.Label : $"Total {x.Label}".Trim())]];
+        table.AddRange(list.Select(g => (List<object>)[g.Label, .. Values(g.Rows).Cast<object>()]));
         table.Add(["Total", .. totals.Cast<object>()]);
         return new Result(json, table);
+    }
+
+    /// <summary>A row per record (in the detail's order, up to its max) with each detail column's
+    /// value (line = the record, # its number), and the sums of the columns that have a total.</summary>
+    private Result Detail(JsonObject detail, Model m, List<JsonObject> rows, string period, int uid)
+    {
+        var cols = Columns(detail);
+        var names = RunNames(period, uid);
+        var records = Order(rows, detail["order"]).Take(detail["max"]?.GetValue<int>() is > 0 and var max ? max : int.MaxValue).ToList();
+        var values = records.Select((r, i) => cols.Select(c => Str(c["value"]) switch
+        {
+            "#" => i + 1, "" => null, var e => Eval(e, new(names) { ["line"] = Of(m, [r]) }),
+        }).ToList()).ToList();
+        var totals = cols.Select((c, k) => c["total"]?.GetValue<bool>() == true
+            ? (double?)values.Sum(v => v[k] is double or int ? Convert.ToDouble(v[k], CultureInfo.InvariantCulture) : 0) : null).ToList();
+        var json = new JsonObject
+        {
+            ["period"] = period,
+            ["columns"] = new JsonArray([.. cols.Select(c => (JsonNode)Str(c["title"]))]),
+            ["rows"] = new JsonArray([.. values.Select((v, i) => new JsonObject
+            {
+                ["label"] = (i + 1).ToString(),
+                ["values"] = new JsonArray([.. v.Select((x, k) => (JsonNode)Show(x, cols[k]["format"]?.GetValue<string>()))]),
+            })]),
+            ["totals"] = new JsonArray([.. totals.Select(t => t is { } d ? (JsonNode)d : null)]),
+        };
+        List<List<object>> table = [[.. cols.Select(c => Str(c["title"]))]];
+        table.AddRange(values.Select(v => v.Select((x, k) => x is double or int ? Convert.ToDouble(x, CultureInfo.InvariantCulture) : (object)Show(x, cols[k]["format"]?.GetValue<string>())).ToList()));
+        table.Add([.. totals.Select((t, k) => t is { } d ? d : (object)(k == 0 ? "Total" : ""))]);
+        return new Result(json, table);
+    }
+
+    /// <summary>The names of an analysis report's expressions: o is its run, with the period's text.</summary>
+    private Dictionary<string, object?> RunNames(string period, int uid)
+    {
+        var text = Period(period, DateOnly.FromDateTime(DateTime.Today)) is var (from, to) ? $"{from:dd/MM/yyyy} - {to:dd/MM/yyyy}" : "ทั้งหมด";
+        var run = Of(Get("garnotra.report.run"), [new JsonObject { ["id"] = 0, ["period_text"] = text }]);
+        return Names(uid, ("o", run), ("docs", run));
     }
 
     /// <summary>The first and last day of a period code; null for "all" (no limit).</summary>
@@ -249,20 +432,27 @@ internal sealed partial class Odoo
         };
     }
 
-    /// <summary>One page: the items' texts, and the result as rows of text at each table item.</summary>
-    private byte[] PreviewAnalysis(JsonObject design, JsonObject conditions)
+    /// <summary>One page: the shown items' texts and values, and the result at each table item, a
+    /// row of cells per group (or record) as many as it holds, then the totals.</summary>
+    private byte[] PreviewAnalysis(JsonObject design, JsonObject conditions, int uid)
     {
-        var table = Analyse(design, conditions).Table;
+        var result = Analyse(design, conditions, uid);
+        var names = RunNames(Str(result.Json["period"]), uid);
         var (w, h) = PageSize(design);
         var page = new PdfPage(w, h);
-        foreach (var it in Items(design))
+        var detail = design["analysis"]?["detail"] is JsonObject d ? Columns(d) : null;
+        foreach (var it in Items(design).Where(it => Visible(it, names, false)))
         {
-            Draw(page, it, null);
+            Draw(page, it, ItemText(it, names, false));
             if (Str(it["type"]) != "atable") continue;
-            double x = Num(it["x"]) ?? 0, y = Num(it["y"]) ?? 0, step = Num(it["row_height"]) ?? 6.5;
-            for (int i = 0; i < table.Count; i++)
-                page.Text(x, y + i * step, Num(it["font"]?["size"]) ?? 9, string.Join("    ",
-                    table[i].Select(v => v is double d ? Text(JsonValue.Create(d), "float") : (string)v)));
+            var table = result.Table;
+            if (Num(it["per_page"]) is { } room && table.Count > room + 2) table = [.. table.Take((int)room + 1), table[^1]];
+            double[] widths = detail?.Select(c => Num(c["w"]) ?? 20).ToArray()
+                ?? [Num(it["label_width"]) ?? 60, .. Enumerable.Repeat(Num(it["col_width"]) ?? 25, table[0].Count - 1)];
+            double x = Num(it["x"]) ?? 0, y = Num(it["y"]) ?? 0, step = Num(it["row_height"]) ?? 6.5, head = Num(it["header_height"]) ?? step;
+            for (int i = 0; i < table.Count; y += i++ == 0 ? head : step)
+                Cells(page, x, y, i == 0 ? head : step, widths, [.. table[i].Select(v => v is double n ? Text(JsonValue.Create(n), "float") : v.ToString())],
+                    Num(it["font"]?["size"]) ?? 9, it["grid"]?.GetValue<bool>() ?? true);
         }
         return Files.Pdf([page]);
     }

@@ -169,26 +169,39 @@ internal sealed partial class Odoo
         return all;
     }
 
-    /// <summary>Rows matching a domain of [field, operator, value] terms, all of which must hold.</summary>
-    private static List<JsonObject> Search(Model m, JsonArray domain)
+    /// <summary>Rows (of the model, else those given) matching a domain of [path, operator, value]
+    /// terms, all of which must hold; a dotted path holds when one of the records it reaches does.</summary>
+    internal List<JsonObject> Search(Model m, JsonArray domain, IEnumerable<JsonObject>? of = null)
     {
-        var rows = m.Rows.AsEnumerable();
+        var rows = of ?? m.Rows;
         foreach (var term in domain)
         {
             if (term is not JsonArray { Count: 3 } t)
                 throw new OdooError("builtins.ValueError", $"Invalid leaf {term?.ToJsonString()}");
-            string field = Str(t[0]), op = Str(t[1]);
+            string op = Str(t[1]);
+            var path = Str(t[0]).Split('.');
             var value = t[2];
-            Need(m, field);
             Func<JsonNode?, bool> test = op switch
             {
                 "=" => v => Eq(v, value),
                 "!=" => v => !Eq(v, value),
                 "in" => v => value!.AsArray().Any(x => Eq(v, x)),
                 "not in" => v => !value!.AsArray().Any(x => Eq(v, x)),
+                "<" or ">" or "<=" or ">=" => v => NodeOrder.Instance.Compare(v ?? 0, value) is var c
+                    && op switch { "<" => c < 0, ">" => c > 0, "<=" => c <= 0, _ => c >= 0 },
                 _ => throw new OdooError("builtins.ValueError", $"Invalid domain operator '{op}'"),
             };
-            rows = rows.Where(r => test(r[field])).ToList();
+            // The records a path reaches from a row: each relation on the way followed.
+            var (last, reach) = (m, (Func<JsonObject, List<JsonObject>>)(r => [r]));
+            foreach (var f in path[..^1])
+            {
+                Need(last, f);
+                var (from, step) = (last, reach);
+                last = models[last.Relation(f) ?? throw new OdooError("builtins.ValueError", $"Invalid field '{Str(t[0])}' on model '{m.Name}'")];
+                reach = r => Related(from, step(r), f);
+            }
+            Need(last, path[^1]);
+            rows = [.. rows.Where(r => reach(r) is { Count: > 0 } end ? end.Any(e => test(e[path[^1]])) : test(null))];
         }
         return [.. rows];
     }
@@ -235,7 +248,7 @@ internal sealed partial class Odoo
         {
             "many2one" => Num(row[f]) is { } id && models[m.Relation(f)!].Rows.FirstOrDefault(r => Model.Id(r) == id) is { } t
                 ? new JsonArray((int)id, Display(models[m.Relation(f)!], t)) : false,
-            "one2many" => new JsonArray([.. Related(m, [row], f).Select(r => (JsonNode)Model.Id(r))]),
+            "one2many" or "many2many" => new JsonArray([.. Related(m, [row], f).Select(r => (JsonNode)Model.Id(r))]),
             "integer" or "float" or "monetary" => row[f]?.DeepClone() ?? 0,
             _ => row[f] is null || Str(row[f]) == "" ? false : row[f]!.DeepClone(),
         };
@@ -247,7 +260,7 @@ internal sealed partial class Odoo
         var target = models[m.Relation(f)!];
         return m.Type(f) == "one2many"
             ? [.. rows.SelectMany(r => target.Rows.Where(t => Eq(t[m.Fields[f]![3]!.GetValue<string>()], r["id"])))]
-            : [.. rows.SelectMany(r => target.Rows.Where(t => Eq(t["id"], r[f])))];
+            : [.. rows.SelectMany(r => target.Rows.Where(t => r[f] is JsonArray ids ? ids.Any(id => Eq(t["id"], id)) : Eq(t["id"], r[f])))];
     }
 
     private static string Display(Model m, JsonObject row) =>

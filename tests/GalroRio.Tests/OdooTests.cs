@@ -4,6 +4,7 @@ using System.Text.RegularExpressions;
 using GalroRio.Data;
 using GalroRio.Model;
 using GalroRio.Stubs;
+using GalroRio.Views;
 
 namespace GalroRio.Tests;
 
@@ -149,16 +150,25 @@ public class OdooTests(OdooStub stub) : IClassFixture<OdooStub>
         var design = Invoice("real data");
         design.Items.Add(new Item { Type = "field", Value = "o.partner_id.no_such_field" });
         design.Items.Add(new Item { Type = "field", Value = "o.amount_total", Format = "money" });
-        design.Items.Add(new Item { Type = "field", Value = "'No. ' + o.name" });
+        design.Items.Add(new Item { Type = "field", Value = "'No. %s' % o.name if o.state == 'posted' else '-'" });
+        design.Items.Add(new Item { Type = "text", Caption = "draft", VisibleIf = "o.state == 'draft'" });
+        design.Lines = new LinesTable
+        {
+            Field = "invoice_line_ids",
+            Columns = [new Column { Value = "#" }, new Column { Value = "line.price_subtotal * 2", Format = "money" }, new Column { Value = "line.no_such_field" }],
+        };
         var sample = (await odoo.SampleValuesAsync(design, 3))!;
 
         Assert.Equal("INV/2025/00003", sample["record"]!.ToString());
         var items = sample["items"]!.AsObject();
         Assert.Equal("บริษัท ลูกค้า หนึ่ง จำกัด", items["1"]!.ToString());
         Assert.Equal("2,140.00", items["3"]!.ToString());
-        Assert.False(items.ContainsKey("4"));
-        var error = Assert.Single(sample["errors"]!.AsArray())!;
-        Assert.Equal(2, error["item"]!.GetValue<int>());
+        Assert.Equal("No. INV/2025/00003", items["4"]!.ToString());
+        Assert.Equal([5], sample["hidden"]!.AsArray().Select(i => i!.GetValue<int>()));
+        Assert.Equal(["1", "4,000.00", ""], sample["columns"]!.AsArray().Select(c => c!.ToString()));
+        var errors = sample["errors"]!.AsArray();
+        Assert.Equal([2, null], errors.Select(e => e!["item"]?.GetValue<int>()));
+        Assert.Equal(3, errors[1]!["column"]!.GetValue<int>());
     }
 
     [Fact]
@@ -185,6 +195,36 @@ public class OdooTests(OdooStub stub) : IClassFixture<OdooStub>
         var xlsx = await odoo.ExportXlsxAsync(design, all);
         Assert.Equal("PK", Encoding.ASCII.GetString(xlsx, 0, 2));
         Assert.Equal(1, Pages(await odoo.PreviewAnalysisAsync(design, all)));
+
+        // A column per month: the customer's two invoices fall in January and February.
+        design.Analysis.Columns = new AnalysisGroup { Field = "invoice_date", Granularity = "month" };
+        var pivot = (await odoo.AnalysisResultAsync(design, all))!;
+        Assert.Equal(["2025-01", "2025-02"], pivot["columns"]!.AsArray().Select(c => c!.ToString()));
+        Assert.Equal([13375, 1, 2140, 1, 15515, 2], pivot["rows"]![1]!["values"]!.AsArray().Select(v => v!.GetValue<double>()));
+    }
+
+    [Fact]
+    public async Task EveryTemplate_PreviewsForARecordOfItsModel()
+    {
+        using var odoo = await ConnectAsync();
+        JsonObject all = new() { ["period"] = "all" };
+        var failed = new List<string>();
+        foreach (var t in Templates.All())
+        {
+            try
+            {
+                if (t.Design.IsAnalysis)
+                {
+                    Assert.Equal(1, Pages(await odoo.PreviewAnalysisAsync(t.Design, all)));
+                    Assert.Equal("PK", Encoding.ASCII.GetString(await odoo.ExportXlsxAsync(t.Design, all), 0, 2));
+                    continue;
+                }
+                var record = Assert.Single(await odoo.RecordsAsync(t.Model, "", 1, t.Design.PrintDomain));
+                Assert.Equal(Math.Max(1, t.Design.Copies?.Count ?? 0), Pages(await odoo.PreviewAsync(t.Design, [record.Id])));
+            }
+            catch (Exception e) { failed.Add($"{t.Key}: {e.Message}"); }
+        }
+        Assert.True(failed.Count == 0, string.Join("\n", failed));
     }
 
     [Fact]
