@@ -149,7 +149,7 @@ internal sealed partial class Odoo
         true => "True",
         Records r => string.Join(", ", r.Rows.Select(row => Display(r.Model, row))),
         string s => s,
-        double or int or long or System.Numerics.BigInteger => Text(JsonValue.Create(Convert.ToDouble(v, CultureInfo.InvariantCulture)),
+        double or int or long => Text(JsonValue.Create(Convert.ToDouble(v, CultureInfo.InvariantCulture)),
             v is double ? "float" : "integer", format),
         _ => PythonOps.ToString(v),
     };
