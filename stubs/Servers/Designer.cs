@@ -385,7 +385,7 @@ internal sealed partial class Odoo
         var records = Order(rows, detail["order"]).Take(detail["max"]?.GetValue<int>() is > 0 and var max ? max : int.MaxValue).ToList();
         var values = records.Select((r, i) => cols.Select(c => Str(c["value"]) switch
         {
-            "#" => i + 1, "" => null, var e => Eval(e, new(names) { ["line"] = Of(m, [r]) }),
+            "#" => (i + 1).ToString(), "" => null, var e => Eval(e, new(names) { ["line"] = Of(m, [r]) }),
         }).ToList()).ToList();
         var totals = cols.Select((c, k) => c["total"]?.GetValue<bool>() == true
             ? (double?)values.Sum(v => v[k] is double or int ? Convert.ToDouble(v[k], CultureInfo.InvariantCulture) : 0) : null).ToList();

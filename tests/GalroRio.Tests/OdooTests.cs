@@ -196,11 +196,12 @@ public class OdooTests(OdooStub stub) : IClassFixture<OdooStub>
         Assert.Equal("PK", Encoding.ASCII.GetString(xlsx, 0, 2));
         Assert.Equal(1, Pages(await odoo.PreviewAnalysisAsync(design, all)));
 
-        // A column per month: the customer's two invoices fall in January and February.
+        // A column per month, each with both measures, then the row's totals.
         design.Analysis.Columns = new AnalysisGroup { Field = "invoice_date", Granularity = "month" };
         var pivot = (await odoo.AnalysisResultAsync(design, all))!;
-        Assert.Equal(["2025-01", "2025-02"], pivot["columns"]!.AsArray().Select(c => c!.ToString()));
-        Assert.Equal([13375, 1, 2140, 1, 15515, 2], pivot["rows"]![1]!["values"]!.AsArray().Select(v => v!.GetValue<double>()));
+        Assert.Equal(["2025-01", "2025-02", "2025-03", "2025-04", "2025-05", "2025-06"], pivot["columns"]!.AsArray().Select(c => c!.ToString()));
+        Assert.Equal([13375, 1, 2140, 1, 0, 0, 11235, 1, 0, 0, 3745, 1, 30495, 4],
+            pivot["rows"]![1]!["values"]!.AsArray().Select(v => v!.GetValue<double>()));
     }
 
     [Fact]
