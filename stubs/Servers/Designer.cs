@@ -151,6 +151,7 @@ internal sealed partial class Odoo
     /// without records.</summary>
     private byte[] Preview(JsonObject design, Model m, List<int> ids, int uid)
     {
+        if (design["labels"] is JsonObject sheet) return Labels(design, sheet, m, ids, uid);
         var items = Items(design);
         var (w, h) = PageSize(design);
         List<string> copies = (design["copies"] as JsonArray)?.Select(Str).ToList() is { Count: > 0 } c ? c : [""];
@@ -169,6 +170,37 @@ internal sealed partial class Odoo
                 if (design["lines"] is JsonObject t) DrawLines(page, t, names, bare);
                 pages.Add(page);
             }
+        return Files.Pdf(pages);
+    }
+
+    /// <summary>A label sheet on the design's paper: each record's labels (per_record: a number or
+    /// an expression on o) in the sheet's cells, left to right and down after the cells the first
+    /// sheet skips, a new sheet when one is full; each label framed when the sheet has outlines.</summary>
+    private byte[] Labels(JsonObject design, JsonObject sheet, Model m, List<int> ids, int uid)
+    {
+        var (w, h) = PageSize(design);
+        double lw = Num(sheet["width"]) ?? 70, lh = Num(sheet["height"]) ?? 37, left = Num(sheet["left"]) ?? 0,
+            top = Num(sheet["top"]) ?? 0, gx = Num(sheet["gap_x"]) ?? 0, gy = Num(sheet["gap_y"]) ?? 0;
+        int cols = (int)(Num(sheet["columns"]) ?? 3), cells = cols * (int)(Num(sheet["rows"]) ?? 8), at = (int)(Num(sheet["skip"]) ?? 0);
+        List<JsonObject> all = [.. ids.Select(id => Row(m, id))];
+        var pages = new List<PdfPage>();
+        foreach (var row in all.Count == 0 ? [null] : all.Cast<JsonObject?>())
+        {
+            var names = Names(uid, ("o", Of(m, row is null ? [] : [row])), ("docs", Of(m, all)));
+            int per = row is null ? 1 : Convert.ToInt32(Eval(Str(sheet["per_record"]) is { Length: > 0 } p ? p : "1", names), CultureInfo.InvariantCulture);
+            for (int k = 0; k < per; k++, at++)
+            {
+                if (pages.Count == 0 || at % cells == 0) pages.Add(new PdfPage(w, h));
+                var page = pages[^1];
+                page.Moved(left + at % cells % cols * (lw + gx), top + at % cells / cols * (lh + gy), () =>
+                {
+                    if (sheet["outline"]?.GetValue<bool>() == true) page.Box(0, 0, lw, lh);
+                    foreach (var it in Items(design).Where(it => Visible(it, names, row is null)))
+                        Draw(page, it, ItemText(it, names, row is null));
+                });
+            }
+        }
+        if (pages.Count == 0) pages.Add(new PdfPage(w, h));
         return Files.Pdf(pages);
     }
 
@@ -294,7 +326,6 @@ internal sealed partial class Odoo
     /// <summary>The page in mm: one label of a label sheet, else the paper (A4 portrait by default).</summary>
     private static (double W, double H) PageSize(JsonObject design)
     {
-        if (design["labels"] is JsonObject l) return (Num(l["width"]) ?? 70, Num(l["height"]) ?? 37);
         var p = design["paper"] as JsonObject;
         var (w, h) = (p?["format"]?.GetValue<string>() ?? "A4") switch
         {

@@ -28,6 +28,14 @@ internal sealed class PdfPage(double width, double height)
     public void Box(double x, double y, double w, double h) =>
         Add($"{x * Pt:0.##} {(height - y - h) * Pt:0.##} {w * Pt:0.##} {h * Pt:0.##} re S");
 
+    /// <summary>What draw puts on the page, moved right by dx and down by dy.</summary>
+    public void Moved(double dx, double dy, Action draw)
+    {
+        Add($"q 1 0 0 1 {dx * Pt:0.##} {-dy * Pt:0.##} cm");
+        draw();
+        Add($"Q");
+    }
+
     private void Add(FormattableString op) => Content.Append(op.ToString(CultureInfo.InvariantCulture)).Append('\n');
 }
 
