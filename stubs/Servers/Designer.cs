@@ -164,9 +164,7 @@ internal sealed partial class Odoo
                 var page = new PdfPage(w, h);
                 var names = Names(uid, ("o", Of(m, rows.Take(1))), ("docs", Of(m, all)), ("copy_label", copy));
                 bool bare = rows.Count == 0;
-                foreach (var it in items.Where(it => Visible(it, names, bare)))
-                    if (Str(it["type"]) == "subtable") SubTable(page, it, names, bare);
-                    else Draw(page, it, ItemText(it, names, bare));
+                DrawItems(page, items, names, bare);
                 if (design["lines"] is JsonObject t) DrawLines(page, t, names, bare);
                 pages.Add(page);
             }
@@ -182,7 +180,7 @@ internal sealed partial class Odoo
         double lw = Num(sheet["width"]) ?? 70, lh = Num(sheet["height"]) ?? 37, left = Num(sheet["left"]) ?? 0,
             top = Num(sheet["top"]) ?? 0, gx = Num(sheet["gap_x"]) ?? 0, gy = Num(sheet["gap_y"]) ?? 0;
         int cols = (int)(Num(sheet["columns"]) ?? 3), cells = cols * (int)(Num(sheet["rows"]) ?? 8), at = (int)(Num(sheet["skip"]) ?? 0);
-        List<JsonObject> all = [.. ids.Select(id => Row(m, id))];
+        List<JsonObject> all = [.. ids.Select(id => Row(m, id))], items = Items(design);
         var pages = new List<PdfPage>();
         foreach (var row in all.Count == 0 ? [null] : all.Cast<JsonObject?>())
         {
@@ -195,13 +193,20 @@ internal sealed partial class Odoo
                 page.Moved(left + at % cells % cols * (lw + gx), top + at % cells / cols * (lh + gy), () =>
                 {
                     if (sheet["outline"]?.GetValue<bool>() == true) page.Box(0, 0, lw, lh);
-                    foreach (var it in Items(design).Where(it => Visible(it, names, row is null)))
-                        Draw(page, it, ItemText(it, names, row is null));
+                    DrawItems(page, items, names, row is null);
                 });
             }
         }
         if (pages.Count == 0) pages.Add(new PdfPage(w, h));
         return Files.Pdf(pages);
+    }
+
+    /// <summary>The shown items on a page: each sub-table's rows, every other item's text or value.</summary>
+    private static void DrawItems(PdfPage page, List<JsonObject> items, Dictionary<string, object?> names, bool bare)
+    {
+        foreach (var it in items.Where(it => Visible(it, names, bare)))
+            if (Str(it["type"]) == "subtable") SubTable(page, it, names, bare);
+            else Draw(page, it, ItemText(it, names, bare));
     }
 
     /// <summary>What an item prints: its value (a checkbox "1" when it holds, else "0"; rich text
