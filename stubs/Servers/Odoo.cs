@@ -25,7 +25,8 @@ internal sealed class Model(string name, JsonObject def)
 
     public string Type(string field) => Fields[field]![1]!.GetValue<string>();
     public string? Relation(string field) => Fields[field]!.AsArray().Count > 2 && Fields[field]![2] is JsonValue v ? v.GetValue<string>() : null;
-    public int NextId() => Rows.Count == 0 ? 1 : Rows.Max(r => Id(r)) + 1;
+    private int lastId;
+    public int NextId() => lastId = Math.Max(lastId, Rows.Count == 0 ? 0 : Rows.Max(r => Id(r))) + 1;
     public static int Id(JsonObject row) => row["id"]!.GetValue<int>();
 }
 
