@@ -70,8 +70,11 @@ public partial class App : Application
         Settings.Current.Language = language;
         Settings.Save();
         var exe = Environment.ProcessPath!;
-        // Re-launch with the rest of the arguments; the saved language rebuilds the strings.
-        var args = Environment.GetCommandLineArgs().Skip(1).Where(a => a != "--lang" && a != "en" && a != "th");
+        // Re-launch with the rest of the arguments, less "--lang" and its value; the saved language
+        // rebuilds the strings.
+        var args = Environment.GetCommandLineArgs().Skip(1).ToList();
+        var l = args.IndexOf("--lang");
+        if (l >= 0) args.RemoveRange(l, Math.Min(2, args.Count - l));
         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exe)
         {
             UseShellExecute = false,

@@ -79,14 +79,15 @@ sealed class MainWindow : Window
         Content = Layout();
         WireUp();
         PreviewWindow.CleanOld();
-        // "--open PATH" wins; otherwise the first ".obrd" argument is opened after loading.
+        // "--open PATH" wins; otherwise the first ".obrd" argument is opened after loading, the
+        // blank design shown until then and when it can't be opened.
         // Otherwise the "--template KEY" template is used, then the first tax-invoice template,
         // then a blank invoice design.
         var open = Array.IndexOf(args, "--open");
         var template = Array.IndexOf(args, "--template");
-        if (open >= 0 && open + 1 < args.Length) Loaded += (_, _) => OpenFile(args[open + 1]);
+        if (open >= 0 && open + 1 < args.Length) { SetDesign(design); Loaded += (_, _) => OpenFile(args[open + 1]); }
         else if (args.FirstOrDefault(a => a.EndsWith(".obrd", StringComparison.OrdinalIgnoreCase)) is { } file)
-            Loaded += (_, _) => OpenFile(file);
+        { SetDesign(design); Loaded += (_, _) => OpenFile(file); }
         else
         {
             if (template >= 0 && template + 1 < args.Length
@@ -857,11 +858,12 @@ sealed class MainWindow : Window
             var t = design.Lines;
             if (t == null) { Ui.Info(L.T("ฟิลด์ของรายการใช้ในตารางรายการ — แทรกตารางรายการก่อน"), null); return; }
             // A dropped line field goes right after the column under the pointer, or at the end
-            // when over no column. The new column is then selected.
+            // when over no column. The new column is then selected, and the carried total stays
+            // on its column.
             var at = PageView.ColumnAt(t, p.X);
             var col = new Column { Title = f.Label, W = 25, Value = value, Format = format, Align = format == null ? "left" : "right" };
             var index = at >= 0 ? at + 1 : t.Columns.Count;
-            Edit(() => t.Columns.Insert(index, col), new object[] { t }, index);
+            Edit(() => { t.Columns.Insert(index, col); if (t.Carry?.Column >= index) t.Carry.Column++; }, new object[] { t }, index);
             return;
         }
         // Dropping the lines field itself switches the table source, or creates the table if there
@@ -914,11 +916,12 @@ sealed class MainWindow : Window
         var items = SelectedItems.ToList();
         var table = design.Lines != null && page.Selection.Contains(design.Lines);
         // With only the table selected and a column highlighted, Delete removes that column rather
-        // than the whole table.
+        // than the whole table; a carried total right of it moves left with its column.
         if (table && page.SelectedColumn >= 0 && page.Selection.Count == 1)
         {
             var column = page.SelectedColumn;
-            Edit(() => design.Lines!.Columns.RemoveAt(column), new object[] { design.Lines! });
+            var t = design.Lines!;
+            Edit(() => { t.Columns.RemoveAt(column); if (t.Carry?.Column > column) t.Carry.Column--; }, new object[] { t });
             return;
         }
         Edit(() =>

@@ -42,7 +42,9 @@ internal static class Library
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException or JsonException)
         {
             Log.Error("template library", ex);
-            json = File.Exists(cache) ? await File.ReadAllTextAsync(cache, ct) : null;
+            // Only a failed download falls back to the cache; a fresh list that can't be cached
+            // is kept.
+            if (!online) json = File.Exists(cache) ? await File.ReadAllTextAsync(cache, ct) : null;
         }
         return (json == null ? new List<LibraryTemplate>() : Parse(json), online);
     }

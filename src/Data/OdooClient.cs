@@ -62,7 +62,7 @@ internal sealed class OdooClient : IDisposable
     {
         var version = await CallAsync("common", "version", [], ct);
         ServerVersion = version?["server_version"]?.GetValue<string>() ?? "";
-        Major = version?["server_version_info"]?[0]?.GetValue<int>() ?? 0;
+        Major = version?["server_version_info"]?[0] is JsonValue first && first.TryGetValue<int>(out var major) ? major : 0;
         // Major stays 0 when the version info is missing or unparsable, and that case is let
         // through rather than rejected.
         if (Major > 0 && Major < 17)
@@ -82,7 +82,7 @@ internal sealed class OdooClient : IDisposable
         UserName = user?[0]?["name"]?.GetValue<string>() ?? Connection.Login;
         // The user's language becomes the default context for every later call, so labels and
         // names come back translated. If the user has no lang, the context stays empty.
-        context = user?[0]?["lang"]?.GetValue<string>() is { } lang
+        context = user?[0]?["lang"] is JsonValue l && l.TryGetValue<string>(out var lang)
             ? new JsonObject { ["lang"] = lang }
             : [];
 
@@ -100,8 +100,8 @@ internal sealed class OdooClient : IDisposable
     public static async Task<List<string>> DatabasesAsync(string url, CancellationToken ct = default)
     {
         // A fresh short-lived client with a 20 s timeout is used, because this runs before any
-        // OdooClient exists. Network or parse failures yield an empty list so the user can type
-        // the database name instead.
+        // OdooClient exists. Network, timeout or parse failures yield an empty list so the user
+        // can type the database name instead.
         using var http = new HttpClient { BaseAddress = new Uri(NormalizeUrl(url)), Timeout = TimeSpan.FromSeconds(20) };
         try
         {
@@ -109,7 +109,8 @@ internal sealed class OdooClient : IDisposable
                 .ReadFromJsonAsync<JsonObject>(ct);
             return r?["result"] is JsonArray a ? [.. a.Select(n => n!.GetValue<string>())] : [];
         }
-        catch (Exception ex) when (ex is HttpRequestException or JsonException or NotSupportedException) { return []; }
+        catch (Exception ex) when (ex is HttpRequestException or JsonException or NotSupportedException
+            || ex is TaskCanceledException && !ct.IsCancellationRequested) { return []; }
     }
 
     /// <summary>

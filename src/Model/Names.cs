@@ -66,7 +66,7 @@ internal static class Names
         "datetime_th" => L.T("30 ต.ค. 2569 14:05"),
         "date_digits" => "30102569",
         "digits" => "0105560000000",
-        not null when format.StartsWith("number:") => "1,234." + new string('0', Math.Max(0, int.TryParse(format.AsSpan(7), out var d) ? d : 2)),
+        not null when format.StartsWith("number:") => 1234.5.ToString("N" + Math.Max(0, int.TryParse(format.AsSpan(7), out var d) ? d : 2), System.Globalization.CultureInfo.InvariantCulture),
         _ => "",
     };
 }

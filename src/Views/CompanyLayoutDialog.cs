@@ -75,8 +75,9 @@ internal static class CompanyLayoutDialog
                 change["external_report_layout_id"] = lid;
             void same(string field, TextBox box)
             {
-                // Only fields the company record actually has are sent.
-                if (!values.ContainsKey(field)) return;
+                // Only fields the company record actually has are sent, and only when the box was
+                // edited: the box shows the stored text stripped of markup.
+                if (!values.ContainsKey(field) || box.Text == (string)box.Tag) return;
                 // An empty box is sent as false, which clears the field.
                 change[field] = box.Text.Trim().Length > 0 ? box.Text.Trim() : (JsonNode)false;
             }
@@ -103,9 +104,10 @@ internal static class CompanyLayoutDialog
     {
         body.Children.Add(Ui.Label(label));
         string text = values[field] is JsonValue v && v.TryGetValue(out string? s) ? s : "";
-        // Tags are replaced with spaces so that text split across markup stays separated; the
-        // saved value is plain text.
+        // Tags are replaced with spaces so that text split across markup stays separated; an
+        // edited value is saved as plain text.
         var box = new TextBox { Text = Regex.Replace(text, "<[^>]+>", " ").Trim(), Style = Ui.Style("Field") };
+        box.Tag = box.Text;
         System.Windows.Automation.AutomationProperties.SetAutomationId(box, id);
         body.Children.Add(box);
         return box;

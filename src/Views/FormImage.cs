@@ -46,6 +46,8 @@ internal static class FormImage
             using var mem = new Windows.Storage.Streams.InMemoryRandomAccessStream();
             // The page is rendered at the target width directly, so no later rescale is needed.
             await page.RenderToStreamAsync(mem, new Windows.Data.Pdf.PdfPageRenderOptions { DestinationWidth = (uint)pixelWidth });
+            // Rendering leaves the stream at its end; the decoder reads from the start.
+            mem.Seek(0);
             var bmp = new BitmapImage();
             bmp.BeginInit(); bmp.CacheOption = BitmapCacheOption.OnLoad; bmp.StreamSource = mem.AsStream(); bmp.EndInit();
             original = bmp;

@@ -295,20 +295,27 @@ sealed class PageView : Canvas
         // Page N of M: the layout numbers a single sheet, the print fills it in
         if (it.Type == "page" && pageKind != PageKind.All)
         {
-            string fmt = it.Caption ?? "{0}/{1}";
             // The preview numbers pages as if the document had three sheets: first shows 1/3,
             // middle 2/3, last 3/3. A single-page document shows 1/1.
             int n = pageKind switch { PageKind.First => 1, PageKind.Middle => 2, PageKind.Last => 3, _ => 1 };
-            return string.Format(fmt, n, pageKind == PageKind.Single ? 1 : 3);
+            return PageNumbers(it.Caption, n, pageKind == PageKind.Single ? 1 : 3);
         }
         return Display(it);
+    }
+
+    /// <summary>A page-number caption filled in; one that is no valid format (a stray brace, an
+    /// index above {1}) is shown as it is.</summary>
+    static string PageNumbers(string? caption, int n, int of)
+    {
+        try { return string.Format(caption ?? "{0}/{1}", n, of); }
+        catch (FormatException) { return caption ?? ""; }
     }
 
     /// <summary>Caption / field placeholder shown in the designer.</summary>
     public static string Display(Item it) => it.Type switch
     {
         "text" => it.Caption ?? "",
-        "page" => string.Format(it.Caption ?? "{0}/{1}", 1, 3),
+        "page" => PageNumbers(it.Caption, 1, 3),
         "field" => "{" + ShortExpr(it.Value) + "}",
         _ => it.Value ?? "",
     };
@@ -1537,7 +1544,8 @@ sealed class PageView : Canvas
             return;
         }
         BeforeChange?.Invoke();
-        foreach (var o in Selection) { var b = BoundsOf(o); MoveTo(o, b.X + dx, b.Y + dy); }
+        // Locked items stay put, as they do under the mouse.
+        foreach (var o in Selection) { if (o is Item { Locked: true }) continue; var b = BoundsOf(o); MoveTo(o, b.X + dx, b.Y + dy); }
         RefreshOverlay();
         AfterChange?.Invoke();
         e.Handled = true;

@@ -69,6 +69,8 @@ internal sealed class PreviewWindow : Window {
             // The output width is the PDF page width times scale, and height follows the aspect
             // ratio. For example, a 612-wide page at 1.5 renders 918 pixels wide.
             await pg.RenderToStreamAsync(ms, new Windows.Data.Pdf.PdfPageRenderOptions { DestinationWidth = (uint)(pg.Size.Width * scale) });
+            // Rendering leaves the stream at its end; the decoder reads from the start.
+            ms.Seek(0);
             var bmp = new BitmapImage();
             // OnLoad decodes the whole stream at EndInit, so the bitmap no longer needs ms after
             // the using disposes it. Freeze lets the bitmap be used on the UI thread after the
@@ -110,7 +112,8 @@ internal sealed class PreviewWindow : Window {
         var d = new SaveFileDialog { FileName = safe + ".pdf", Filter = "PDF (*.pdf)|*.pdf" };
         // Overwrite is allowed because the dialog already asked the user about replacing an
         // existing file.
-        if (d.ShowDialog(this) == true) File.Copy(path, d.FileName, true);
+        if (d.ShowDialog(this) == true)
+            try { File.Copy(path, d.FileName, true); } catch (Exception ex) { Ui.Warn(ex, this); }
     }
 
     /// <summary>ล้างไฟล์ preview เก่า ๆ</summary>

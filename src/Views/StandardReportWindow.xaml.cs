@@ -239,6 +239,9 @@ internal sealed class StandardReportWindow : Window
         // user is asked first. Declining leaves the report box changed but the old part still
         // loaded.
         if (report is null || !ConfirmLeave()) return;
+        // No part is loaded until the new report's part is chosen, so picking a record meanwhile
+        // previews nothing with the old part.
+        key = null;
         try
         {
             parts = await odoo.ReportTemplatesAsync(report.Id);
@@ -564,6 +567,7 @@ internal sealed class StandardReportWindow : Window
     /// </summary>
     private async void Add(JsonObject op)
     {
+        var wasDirty = dirty;
         ops.Add(op);
         dirty = true;
         try
@@ -574,9 +578,9 @@ internal sealed class StandardReportWindow : Window
         catch (Exception ex)
         {
             // The op appended above is always the last one, so removing it undoes exactly this
-            // change. Dirty then depends only on whether other ops remain.
+            // change, and dirty goes back to what it was before.
             ops.RemoveAt(ops.Count - 1);
-            dirty = ops.Count > 0;
+            dirty = wasDirty;
             RefreshChanges();
             Fail(ex);
         }
@@ -683,10 +687,10 @@ internal sealed class StandardReportWindow : Window
             return;
         try
         {
-            // Reset saves an empty op list over the part, and the cleared list is what the outline
-            // and preview are rebuilt from.
+            // Reset saves an empty op list over the part; once saved, the cleared list is what the
+            // outline and preview are rebuilt from.
+            await odoo.SaveOperationsAsync(key, new JsonArray());
             ops = new JsonArray();
-            await odoo.SaveOperationsAsync(key, ops);
             dirty = false;
             await RefreshOutlineAsync();
             await PreviewAsync();

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -45,6 +47,13 @@ public class OdooTests(OdooStub stub) : IClassFixture<OdooStub>
     {
         using var odoo = await ConnectAsync();
         Assert.Equal(("Administrator", 18, "1.3.0"), (odoo.UserName, odoo.Major, odoo.ModuleVersion));
+
+        // A user whose language is empty (false) still connects.
+        using var fresh = StubServer.StartOnFreePort();
+        using (var admin = await ConnectAsync(fresh))
+            await admin.ExecuteAsync("res.users", "write", [new JsonArray(2), new JsonObject { ["lang"] = false }]);
+        using var noLang = await ConnectAsync(fresh);
+        Assert.Equal("Administrator", noLang.UserName);
     }
 
     [Fact]
@@ -54,6 +63,33 @@ public class OdooTests(OdooStub stub) : IClassFixture<OdooStub>
         using var old = StubServer.StartOnFreePort(16);
         var e = await Assert.ThrowsAsync<UserException>(() => ConnectAsync(old));
         Assert.Contains("16.0", e.Message);
+
+        // An Odoo SaaS server names its series in text first; every other call is answered false.
+        using var saas = new HttpListener();
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+        probe.Stop();
+        saas.Prefixes.Add(url);
+        saas.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var ctx = await saas.GetContextAsync();
+                var call = JsonNode.Parse(ctx.Request.InputStream)!;
+                JsonNode? result = call["params"]!["method"]!.ToString() == "version"
+                    ? new JsonObject { ["server_version"] = "saas~17.1", ["server_version_info"] = new JsonArray("saas~17", 1, 0, "final", 0, "") }
+                    : false;
+                var body = Encoding.UTF8.GetBytes(new JsonObject { ["jsonrpc"] = "2.0", ["id"] = call["id"]!.DeepClone(), ["result"] = result }.ToJsonString());
+                ctx.Response.ContentType = "application/json";
+                ctx.Response.Close(body, false);
+            }
+        });
+        using var client = new OdooClient(new OdooConnection { Url = url, Database = "demo", Login = "admin" }, "admin");
+        // The version passes with Major 0, and the login is what refuses.
+        await Assert.ThrowsAsync<UserException>(() => client.ConnectAsync());
+        Assert.Equal(("saas~17.1", 0), (client.ServerVersion, client.Major));
     }
 
     [Fact]
@@ -73,6 +109,12 @@ public class OdooTests(OdooStub stub) : IClassFixture<OdooStub>
         var url = gone.Url;
         gone.Dispose();
         Assert.Empty(await OdooClient.DatabasesAsync(url));
+
+        // A server that takes the request and never answers: empty after the 20 s timeout.
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        try { Assert.Empty(await OdooClient.DatabasesAsync($"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}")); }
+        finally { silent.Stop(); }
     }
 
     [Fact]
