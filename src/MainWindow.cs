@@ -863,7 +863,7 @@ sealed class MainWindow : Window
             var at = PageView.ColumnAt(t, p.X);
             var col = new Column { Title = f.Label, W = 25, Value = value, Format = format, Align = format == null ? "left" : "right" };
             var index = at >= 0 ? at + 1 : t.Columns.Count;
-            Edit(() => { t.Columns.Insert(index, col); if (t.Carry?.Column >= index) t.Carry.Column++; }, new object[] { t }, index);
+            Edit(() => t.InsertColumn(index, col), new object[] { t }, index);
             return;
         }
         // Dropping the lines field itself switches the table source, or creates the table if there
@@ -920,8 +920,7 @@ sealed class MainWindow : Window
         if (table && page.SelectedColumn >= 0 && page.Selection.Count == 1)
         {
             var column = page.SelectedColumn;
-            var t = design.Lines!;
-            Edit(() => { t.Columns.RemoveAt(column); if (t.Carry?.Column > column) t.Carry.Column--; }, new object[] { t });
+            Edit(() => design.Lines!.RemoveColumn(column), new object[] { design.Lines! });
             return;
         }
         Edit(() =>

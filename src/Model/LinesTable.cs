@@ -56,6 +56,20 @@ internal sealed class LinesTable
         Columns[^1].W = Math.Round(Columns[^1].W + need - Width, 1);  // เศษทั้งหมดเข้าคอลัมน์สุดท้าย — กว้างรวม=พื้นที่พิมพ์ เป๊ะ (Width คำนวณกลับเอง)
     }
 
+    /// <summary>Inserts a column; the carried total stays on its column.</summary>
+    public void InsertColumn(int index, Column column)
+    {
+        Columns.Insert(index, column);
+        if (Carry?.Column >= index) Carry.Column++;
+    }
+
+    /// <summary>Removes a column; a carried total right of it moves left with its column.</summary>
+    public void RemoveColumn(int index)
+    {
+        Columns.RemoveAt(index);
+        if (Carry?.Column > index) Carry.Column--;
+    }
+
     /// <summary>
     /// Bounds uses MaxHeight, the tallest page, so the designer reserves room for a full page;
     /// width is kept at least 1 mm while there are no columns.

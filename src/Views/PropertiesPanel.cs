@@ -511,8 +511,7 @@ internal sealed class PropertiesPanel : DockPanel
 
         AddSection(L.T("คอลัมน์"));
         AddList(t.Columns, () => t.Columns, ColumnText, column, SelectColumn, "PropColumns",
-            L.T("เพิ่มคอลัมน์"), () => new Column { Title = L.T("คอลัมน์ใหม่") }, L.T("ลบคอลัมน์"), true,
-            i => { if (t.Carry?.Column > i) t.Carry.Column--; });
+            L.T("เพิ่มคอลัมน์"), () => new Column { Title = L.T("คอลัมน์ใหม่") }, L.T("ลบคอลัมน์"), true, t.RemoveColumn);
         AddButton(L.T("ปรับทุกคอลัมน์ให้ตารางพอดีกระดาษ (ขอบซ้ายขวาเท่ากัน)"), () => Do(() => t.FitTo(design.PageSize.Width), true), "PropFitColumns");
         if (column < 0 || column >= t.Columns.Count)
         {
@@ -998,10 +997,10 @@ internal sealed class PropertiesPanel : DockPanel
     /// <summary>
     /// A list (columns, measures) with add, remove and move buttons. <paramref name="own"/> gives
     /// the list to change, made on first use; <paramref name="select"/> picks an entry to edit;
-    /// <paramref name="removed"/> hears which entry was removed.
+    /// <paramref name="removeAt"/>, when given, removes an entry in place of a plain RemoveAt.
     /// </summary>
     void AddList<T>(List<T> shownList, Func<List<T>> own, Func<T, int, string> text, int selected, Action<int> select,
-        string id, string add, Func<T> make, string remove, bool move, Action<int>? removed = null)
+        string id, string add, Func<T> make, string remove, bool move, Action<int>? removeAt = null)
     {
         var list = AddField("", new ListBox { MaxHeight = 170, Margin = new Thickness(0, 6, 0, 0) }, id);
         for (int i = 0; i < shownList.Count; i++) list.Items.Add(text(shownList[i], i));
@@ -1018,7 +1017,7 @@ internal sealed class PropertiesPanel : DockPanel
         {
             AddButton(add, () => { Do(() => own().Add(make())); select(own().Count - 1); }, id + "Add");
             if (selected < 0 || selected >= shownList.Count) return;
-            AddButton(remove, () => { Do(() => { own().RemoveAt(selected); removed?.Invoke(selected); }); select(Math.Min(selected, own().Count - 1)); }, id + "Remove");
+            AddButton(remove, () => { Do(() => (removeAt ?? own().RemoveAt)(selected)); select(Math.Min(selected, own().Count - 1)); }, id + "Remove");
             if (!move) return;
             AddButton(L.T("เลื่อนไปทางซ้าย"), () => swap(-1), id + "Left");
             AddButton(L.T("เลื่อนไปทางขวา"), () => swap(1), id + "Right");
