@@ -59,7 +59,7 @@ sealed class MainWindow : Window
     };
     readonly ComboBox zoomBox = new() { Width = 92, Height = 26, IsEditable = false, VerticalContentAlignment = VerticalAlignment.Center };
     readonly ComboBox pageBox = new() { Width = 128, Height = 26, IsEditable = false, VerticalContentAlignment = VerticalAlignment.Center };
-    bool moduleHas13;
+    bool moduleCanReplace;
     readonly ComboBox records = new() { Height = 28, Margin = new Thickness(8, 0, 8, 6), VerticalContentAlignment = VerticalAlignment.Center };
     readonly TextBlock modelText = new() { Margin = new Thickness(10, 8, 10, 2), FontWeight = FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis };
     Button? undoButton, redoButton;
@@ -70,7 +70,7 @@ sealed class MainWindow : Window
     public MainWindow(string[] args)
     {
         design = Templates.Blank("account.move");
-        Title = "GarnoTra Report Designer";
+        Title = App.ProductName;
         Width = 1500; Height = 950; MinWidth = 900; MinHeight = 600;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         FontFamily = (FontFamily)Application.Current.Resources["UiFont"];
@@ -201,13 +201,13 @@ sealed class MainWindow : Window
         redoButton = Ui.Tool("\uE7A6", "", L.T("ทำซ้ำ (Ctrl+Y)"), (_, _) => Redo(), "Redo");
         bar.Children.Add(undoButton); bar.Children.Add(redoButton);
         bar.Children.Add(Ui.VLine());
-        var odoo = Ui.Res("OdooBrush");
-        bar.Children.Add(Ui.Tool("\uE703", L.T("เชื่อมต่อ Odoo"), L.T("เลือก Odoo ที่จะใช้ฟิลด์ ดูตัวอย่าง และเผยแพร่รายงาน"), (_, _) => Connect(), "ConnectOdoo", odoo));
+        var odooBrush = Ui.Res("OdooBrush");
+        bar.Children.Add(Ui.Tool("\uE703", L.T("เชื่อมต่อ Odoo"), L.T("เลือก Odoo ที่จะใช้ฟิลด์ ดูตัวอย่าง และเผยแพร่รายงาน"), (_, _) => Connect(), "ConnectOdoo", odooBrush));
         AutomationProperties.SetAutomationId(connection, "Connection");
         bar.Children.Add(connection);
-        bar.Children.Add(Ui.Tool("\uE8F4", L.T("เปิดจาก Odoo"), L.T("เปิดแบบรายงานที่เก็บไว้ใน Odoo"), (_, _) => OpenFromOdoo(), "OpenFromOdoo", odoo));
-        bar.Children.Add(Ui.Tool("\uE7B3", L.T("ดูตัวอย่าง"), L.T("ให้ Odoo พิมพ์เป็น PDF จากเอกสารตัวอย่าง โดยยังไม่บันทึก (F5)"), (_, _) => Preview(), "Preview", odoo));
-        bar.Children.Add(Ui.Tool("\uE898", L.T("เผยแพร่ไป Odoo"), L.T("บันทึกใน Odoo และเพิ่มในเมนูพิมพ์ของเอกสาร (Ctrl+P)"), (_, _) => Publish(), "Publish", odoo));
+        bar.Children.Add(Ui.Tool("\uE8F4", L.T("เปิดจาก Odoo"), L.T("เปิดแบบรายงานที่เก็บไว้ใน Odoo"), (_, _) => OpenFromOdoo(), "OpenFromOdoo", odooBrush));
+        bar.Children.Add(Ui.Tool("\uE7B3", L.T("ดูตัวอย่าง"), L.T("ให้ Odoo พิมพ์เป็น PDF จากเอกสารตัวอย่าง โดยยังไม่บันทึก (F5)"), (_, _) => Preview(), "Preview", odooBrush));
+        bar.Children.Add(Ui.Tool("\uE898", L.T("เผยแพร่ไป Odoo"), L.T("บันทึกใน Odoo และเพิ่มในเมนูพิมพ์ของเอกสาร (Ctrl+P)"), (_, _) => Publish(), "Publish", odooBrush));
         realData.Button = Ui.Tool("\uE7B5", L.T("ข้อมูลจริง"),
             L.T("แสดงค่าจริงจากเอกสารตัวอย่างบนหน้าออกแบบ และหานิพจน์ที่ผิด"), (_, _) =>
             {
@@ -216,8 +216,8 @@ sealed class MainWindow : Window
                 _ = RefreshSamplesAsync();
             }, "RealData");
         bar.Children.Add(realData.Button);
-        bar.Children.Add(Ui.Tool("\uE9F9", L.T("ส่งออก Excel"), L.T("ผลของรายงานวิเคราะห์เป็นไฟล์ Excel"), (_, _) => ExportExcel(), "ExportExcel", odoo));
-        bar.Children.Add(Ui.Tool("\uE70F", L.T("แก้รายงานมาตรฐาน"), L.T("แก้รายงานเดิมของ Odoo เช่น ใบแจ้งหนี้ ใบเสนอราคา โดยไม่แตะไฟล์ของ Odoo"), (_, _) => EditStandard(), "EditStandard", odoo));
+        bar.Children.Add(Ui.Tool("\uE9F9", L.T("ส่งออก Excel"), L.T("ผลของรายงานวิเคราะห์เป็นไฟล์ Excel"), (_, _) => ExportExcel(), "ExportExcel", odooBrush));
+        bar.Children.Add(Ui.Tool("\uE70F", L.T("แก้รายงานมาตรฐาน"), L.T("แก้รายงานเดิมของ Odoo เช่น ใบแจ้งหนี้ ใบเสนอราคา โดยไม่แตะไฟล์ของ Odoo"), (_, _) => EditStandard(), "EditStandard", odooBrush));
         bar.Children.Add(Ui.VLine());
         foreach (var z in new[] { 50, 75, 100, 125, 150, 200 })
             zoomBox.Items.Add(new ComboBoxItem { Content = $"{z}%", Tag = z / 100.0 });
@@ -600,7 +600,7 @@ sealed class MainWindow : Window
                 records.Items.Add(new ComboBoxItem { Content = L.T(label), Tag = key });
             // A saved period not in the list gives FindIndex −1, which falls back to the first
             // entry.
-            records.SelectedIndex = Math.Max(0, Array.FindIndex(AnalysisSpec.Periods, p => p.Item1 == (design.Analysis?.Period ?? "this_month")));
+            records.SelectedIndex = Math.Max(0, Array.FindIndex(AnalysisSpec.Periods, p => p.Code == (design.Analysis?.Period ?? "this_month")));
             await RefreshFieldsAsync();
             return;
         }
@@ -655,7 +655,7 @@ sealed class MainWindow : Window
         var size = design.PageSize;
         // This converts millimetres to screen pixels at the current zoom, at 96 px per inch over
         // 25.4 mm per inch. At 100%, 1 mm ≈ 3.78 px.
-        var scale = page.Zoom * 96 / 25.4;
+        var scale = page.Zoom * PageView.PxPerMm;
         // The 40 px border margin around the page is removed before converting back to
         // millimetres. The point is taken at the horizontal middle and one third down the
         // viewport, so new items land in the upper part of what is visible.
@@ -671,17 +671,16 @@ sealed class MainWindow : Window
     /// Fit-width leaves 90 px for the 2×40 margin plus the scrollbar. For a 210 mm page in a 1000
     /// px viewport: (1000 − 90) / (210 × 3.78) ≈ 1.15. The result never goes below 25%.
     /// </summary>
-    double FitZoom() => Math.Max(0.25, (scroll.ViewportWidth - 90) / (design.PageSize.Width * 96 / 25.4));
+    double FitZoom() => Math.Max(0.25, (scroll.ViewportWidth - 90) / (design.PageSize.Width * PageView.PxPerMm));
 
     void ZoomToSelection()
     {
         if (page.SelectionBounds() is not { } box) { status.Text = L.T("เลือกสิ่งที่จะซูมไปหาก่อน"); return; }
-        const double mm = 96 / 25.4;
         // The zoom fits the selection into the viewport minus 120 px of padding on each axis.
         // Boxes smaller than 5 mm count as 5 mm, so a hairline or a zero-height line cannot give a
         // near-infinite zoom. The smaller of the two ratios wins so that both dimensions fit.
-        var zoom = Math.Min((scroll.ViewportWidth - 120) / (Math.Max(box.Width, 5) * mm),
-            (scroll.ViewportHeight - 120) / (Math.Max(box.Height, 5) * mm));
+        var zoom = Math.Min((scroll.ViewportWidth - 120) / (Math.Max(box.Width, 5) * PageView.PxPerMm),
+            (scroll.ViewportHeight - 120) / (Math.Max(box.Height, 5) * PageView.PxPerMm));
         // The zoom is rounded to two decimals and clamped to 25%–400%. For example, a 50×20 mm box
         // in a 1000×700 px viewport gives min(880/189, 580/75.6) ≈ 4.66, which is clamped to 4.
         page.Zoom = Math.Clamp(Math.Round(zoom, 2), 0.25, 4);
@@ -692,7 +691,7 @@ sealed class MainWindow : Window
         // The layout must be updated before scrolling, because the scroll extent still reflects
         // the old zoom until then.
         scroll.UpdateLayout();
-        var scale = page.Zoom * mm;
+        var scale = page.Zoom * PageView.PxPerMm;
         // The 40 matches the page border margin set in Layout. It converts the box centre from
         // millimetres to scroll pixels, then subtracts half the viewport so the box ends up
         // centred.
@@ -1121,7 +1120,7 @@ sealed class MainWindow : Window
     bool ConfirmDiscard()
     {
         if (!dirty) return true;
-        var answer = MessageBox.Show(this, L.F("บันทึกการแก้ไข \"{0}\" ก่อนไหม?", design.Name), "GarnoTra Report Designer",
+        var answer = MessageBox.Show(this, L.F("บันทึกการแก้ไข \"{0}\" ก่อนไหม?", design.Name), App.ProductName,
             MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
         // Yes continues only if the save actually succeeded, for example not when the dialog was
         // cancelled. Cancel and closing the box both return false.
@@ -1148,7 +1147,7 @@ sealed class MainWindow : Window
                 catch (Exception ex) { Log.Error("company templates", ex); }
             }
             // Online library entries whose key is already in the list are skipped.
-            foreach (var r in (await Library.GetAsync()).Item1.Where(t => list.All(own => own.Key != t.Key)))
+            foreach (var r in (await Library.GetAsync()).Items.Where(t => list.All(own => own.Key != t.Key)))
                 list.Add(new Templates.Template("lib:" + r.Key, L.T("ออนไลน์: ") + (L.English && r.NameEn.Length > 0 ? r.NameEn : r.Name), r.Model, r.Design));
         }
         finally { Mouse.OverrideCursor = null; }
@@ -1380,7 +1379,7 @@ sealed class MainWindow : Window
         // until InfoAsync reports them, so a failed query leaves the features off.
         odoo?.Dispose();
         odoo = client;
-        moduleHas13 = false;
+        moduleCanReplace = false;
         props.CanReplace = null;
         connection.Text = client.Connection.Title + "  •  Odoo " + client.ServerVersion;
         connection.Foreground = client.ModuleVersion == null ? Ui.Res("WarnBrush") : Ui.Res("OdooBrush");
@@ -1396,8 +1395,8 @@ sealed class MainWindow : Window
                 props.CanFilterPrint = info?["can_filter_print"]?.GetValue<bool>();
                 // "can_replace" decides whether signature items, bill-payment QR and replacing
                 // standard reports may be published.
-                moduleHas13 = info?["can_replace"]?.GetValue<bool>() ?? false;
-                props.CanReplace = moduleHas13;
+                moduleCanReplace = info?["can_replace"]?.GetValue<bool>() ?? false;
+                props.CanReplace = moduleCanReplace;
                 props.Companies = (info?["companies"] as JsonArray)?
                     .Select(c => (c!["id"]!.GetValue<int>(), c["name"]!.ToString())).ToList()
                     ?? new List<(int, string)>();
@@ -1449,9 +1448,8 @@ sealed class MainWindow : Window
         Mouse.OverrideCursor = Cursors.Wait;
         try
         {
-            var path = dlg.FileName;
             var bytes = await odoo!.ExportXlsxAsync(design, Conditions());
-            await File.WriteAllBytesAsync(path, bytes);
+            await File.WriteAllBytesAsync(dlg.FileName, bytes);
             status.Text = L.F("บันทึก {0} แล้ว", dlg.FileName);
         }
         catch (Exception ex) { Ui.Warn(ex); }
@@ -1490,7 +1488,7 @@ sealed class MainWindow : Window
         }
         // Designs that need module 1.3.0 features are refused on older modules before anything is
         // sent.
-        if (!moduleHas13 && (design.Replaces != null || design.Items.Any(i => i.Type is "signature" or "billpay")))
+        if (!moduleCanReplace && (design.Replaces != null || design.Items.Any(i => i.Type is "signature" or "billpay")))
         {
             Ui.Info(L.F("แบบนี้ใช้ลายเซ็นผู้ใช้ QR ชำระบิล หรือการใช้แทนรายงานมาตรฐาน ซึ่งต้องใช้โมดูล garnotra_report 1.3.0 ขึ้นไป (Odoo นี้มี {0})\n\nอัปเดตโมดูลก่อน: ตั้งค่า → บันทึกโมดูล garnotra_report สำหรับ Odoo",
                 odoo!.ModuleVersion ?? "-"), null);
@@ -1657,8 +1655,7 @@ sealed class MainWindow : Window
             var pick = Picker.Show(L.T("เปิดจาก Odoo"), L.T("แบบรายงานที่เก็บไว้ใน Odoo"), designs,
                 d => d.Name, d => d.Model + "  " + d.Updated, null);
             if (pick == null) return;
-            var loaded = await odoo.LoadDesignAsync(pick.Id);
-            SetDesign(loaded, null, pick.Id);
+            SetDesign(await odoo.LoadDesignAsync(pick.Id), null, pick.Id);
         }
         catch (Exception ex) { Ui.Warn(ex); }
     }

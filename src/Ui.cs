@@ -83,16 +83,16 @@ internal static class Ui
     /// </summary>
     public static void Warn(Exception ex, Window? owner = null) => MessageBox.Show(
         owner ?? Application.Current.MainWindow, Errors.Describe(ex),
-        "GarnoTra Report Designer", MessageBoxButton.OK, MessageBoxImage.Warning);
+        App.ProductName, MessageBoxButton.OK, MessageBoxImage.Warning);
 
     public static void Info(string text, Window? owner = null) => MessageBox.Show(
-        owner ?? Application.Current.MainWindow, text, "GarnoTra Report Designer", MessageBoxButton.OK, MessageBoxImage.Information);
+        owner ?? Application.Current.MainWindow, text, App.ProductName, MessageBoxButton.OK, MessageBoxImage.Information);
 
     /// <summary>
     /// No is the default result, so pressing Enter or closing the box counts as a refusal.
     /// </summary>
     public static bool Confirm(string text, Window? owner = null, MessageBoxImage icon = MessageBoxImage.Question) =>
-        MessageBox.Show(owner ?? Application.Current.MainWindow, text, "GarnoTra Report Designer",
+        MessageBox.Show(owner ?? Application.Current.MainWindow, text, App.ProductName,
             MessageBoxButton.YesNo, icon, MessageBoxResult.No) == MessageBoxResult.Yes;
 
     /// A modal dialog shell: body scrolls, buttons pin to the bottom.

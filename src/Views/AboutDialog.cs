@@ -11,7 +11,7 @@ internal static class AboutDialog
     public static void Show()
     {
         var win = Ui.Dialog(L.T("เกี่ยวกับ"), out var body, out var foot, 520);
-        body.Children.Add(new TextBlock { Text = "GarnoTra Report Designer", FontSize = 18, FontWeight = FontWeights.SemiBold });
+        body.Children.Add(new TextBlock { Text = App.ProductName, FontSize = 18, FontWeight = FontWeights.SemiBold });
         body.Children.Add(new TextBlock { Text = L.F("เวอร์ชัน {0}", App.Version), Foreground = Ui.Res("MutedBrush"), Margin = new Thickness(0, 2, 0, 10) });
         body.Children.Add(new TextBlock
         {

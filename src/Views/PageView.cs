@@ -30,7 +30,7 @@ sealed class PageView : Canvas
     /// WPF device-independent pixels per millimetre: 96/25.4 ≈ 3.78. The page's size is set in
     /// millimetres and scaled by this factor times zoom.
     /// </summary>
-    const double PxPerMm = 96.0 / 25.4;
+    internal const double PxPerMm = 96.0 / 25.4;
 
     ReportDesign design;
     /// <summary>
