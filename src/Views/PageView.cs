@@ -171,8 +171,8 @@ sealed class PageView : Canvas
                 // The red frame sits in a Grid that takes over the item's Canvas position, because
                 // inside the Grid the inner visual's own Canvas.Left and Canvas.Top no longer
                 // apply.
-                visual = wrap.Also(g => { Canvas.SetLeft(g, Canvas.GetLeft(((Grid)g).Children[0]));
-                                          Canvas.SetTop(g, Canvas.GetTop(((Grid)g).Children[0])); });
+                visual = wrap.Also(g => { Canvas.SetLeft(g, Canvas.GetLeft(g.Children[0]));
+                                          Canvas.SetTop(g, Canvas.GetTop(g.Children[0])); });
             }
             visuals[it] = visual;
             Children.Add(visual);
@@ -439,7 +439,7 @@ sealed class PageView : Canvas
                 // An item that has a sample value of "1" counts as having a signature image. When
                 // samples are present and that value is missing, the placeholder reads as the
                 // no-image label.
-                bool hasData = Samples != null && Samples.TryGetValue(design.Items.IndexOf(it), out var images) && images == "1";
+                bool hasData = Samples != null && Samples.TryGetValue(design.Items.IndexOf(it), out var sample) && sample == "1";
                 string who = (it.Value ?? "user") == "user" ? L.T("ผู้พิมพ์") : ShortExpr(it.Value);
                 v = PlaceholderBox("\uE76D", (Samples != null && !hasData ? L.T("ไม่มีภาพลายเซ็น") : L.T("ลายเซ็น"))
                                              + " " + who, b);
@@ -509,7 +509,7 @@ sealed class PageView : Canvas
                 var style = Samples != null && styledItems.Contains(design.Items.IndexOf(it)) ? it.StyleIf : null;
                 if (style != null)
                 {
-                    if (ColorBrush(style.Color) is { } if_c) tb.Foreground = if_c;
+                    if (ColorBrush(style.Color) is { } styleColor) tb.Foreground = styleColor;
                     if (style.Bold == true) tb.FontWeight = FontWeights.Bold;
                 }
                 tb.VerticalAlignment = it.Valign == "middle" ? VerticalAlignment.Center : VerticalAlignment.Top;
@@ -951,15 +951,15 @@ sealed class PageView : Canvas
     FrameworkElement CarryOutRow(LinesTable t)
     {
         var panel = new Canvas { Width = Math.Max(t.Width, 1), Height = t.RowHeight, Background = Brushes.Transparent };
-        int start = Math.Clamp(t.Carry.Column, 0, Math.Max(0, t.Columns.Count - 1));
-        double w = t.Columns.Take(start).Sum(c => c.W), x = w;
-        if (start > 0)
+        int carryColumn = Math.Clamp(t.Carry.Column, 0, Math.Max(0, t.Columns.Count - 1));
+        double w = t.Columns.Take(carryColumn).Sum(c => c.W), x = w;
+        if (carryColumn > 0)
             AddCell(panel, 0, 0, w, t.RowHeight, "(" + L.T("พิมพ์เฉพาะหน้าที่ยังมีต่อ") + ")  " + t.Carry.LabelOut,
                     "right", true, null, Brushes.White, Brushes.Black, t.FontSize);
-        for (int i = start; i < t.Columns.Count; i++)
+        for (int i = carryColumn; i < t.Columns.Count; i++)
         {
             AddCell(panel, x, 0, t.Columns[i].W, t.RowHeight,
-                    i == start ? "9,999.00" : "", "right", true, FieldBrush,
+                    i == carryColumn ? "9,999.00" : "", "right", true, FieldBrush,
                     Brushes.White, Brushes.Black, t.FontSize);
             x += t.Columns[i].W;
         }
@@ -1503,18 +1503,18 @@ sealed class PageView : Canvas
 
     void Resize(Item it, Rect r, Point p)
     {
-        double l = r.Left, t0 = r.Top, rgt = r.Right, btm = r.Bottom;
+        double left = r.Left, top = r.Top, right = r.Right, bottom = r.Bottom;
         // Each edge is kept at least 1 mm from the opposite one, so a resize can never flip or
         // collapse the item.
-        if (handle.Contains('w')) l = Math.Min(Snap(p.X), rgt - 1);
-        if (handle.Contains('e')) rgt = Math.Max(Snap(p.X), l + 1);
-        if (handle.Contains('n')) t0 = Math.Min(Snap(p.Y), btm - 1);
-        if (handle.Contains('s')) btm = Math.Max(Snap(p.Y), t0 + 1);
-        it.X = Math.Round(l, 2); it.Y = Math.Round(t0, 2);
+        if (handle.Contains('w')) left = Math.Min(Snap(p.X), right - 1);
+        if (handle.Contains('e')) right = Math.Max(Snap(p.X), left + 1);
+        if (handle.Contains('n')) top = Math.Min(Snap(p.Y), bottom - 1);
+        if (handle.Contains('s')) bottom = Math.Max(Snap(p.Y), top + 1);
+        it.X = Math.Round(left, 2); it.Y = Math.Round(top, 2);
         // A horizontal line keeps its height and a vertical line keeps its width, matching their
         // two handles.
-        if (it.Type != "vline") it.W = Math.Round(rgt - l, 2);
-        if (it.Type != "hline") it.H = Math.Round(btm - t0, 2);
+        if (it.Type != "vline") it.W = Math.Round(right - left, 2);
+        if (it.Type != "hline") it.H = Math.Round(bottom - top, 2);
         ReplaceVisual(it);
     }
 
@@ -1524,7 +1524,7 @@ sealed class PageView : Canvas
         // The new visual takes the old one's index in Children, which keeps its drawing order, and
         // so its stacking against the guides and overlay, unchanged.
         int i = Children.IndexOf(old);
-        var v = o is Item it2 ? ItemVisual(it2) : TableVisual((LinesTable)o);
+        var v = o is Item it ? ItemVisual(it) : TableVisual((LinesTable)o);
         Children[i] = v;
         visuals[o] = v;
     }

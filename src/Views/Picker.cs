@@ -6,8 +6,8 @@ using System.Windows.Media;
 namespace GalroRio.Views;
 
 /// <summary>
-/// A filterable list to pick one item from – used for the connection, the payslip record, and the column
-/// dictionary. Double-click or press the choose button to pick; the arrow keys move through the list while
+/// A filterable list to pick one item from – a field, a template, a document model, a version or a
+/// stored design. Double-click or press the choose button to pick; the arrow keys move through the list while
 /// typing in the search box.
 /// </summary>
 internal static class Picker
