@@ -10,7 +10,7 @@ internal static class AboutDialog
 {
     public static void Show()
     {
-        var win = Ui.Dialog(L.T("เกี่ยวกับ"), out var body, out var foot, 520);
+        var win = Ui.Dialog(L.T("เกี่ยวกับ"), out var body, out var buttons, 520);
         body.Children.Add(new TextBlock { Text = App.ProductName, FontSize = 18, FontWeight = FontWeights.SemiBold });
         body.Children.Add(new TextBlock { Text = L.F("เวอร์ชัน {0}", App.Version), Foreground = Ui.Res("MutedBrush"), Margin = new Thickness(0, 2, 0, 10) });
         body.Children.Add(new TextBlock
@@ -34,7 +34,7 @@ internal static class AboutDialog
             FontFamily = Ui.Mono, FontSize = 11, VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
             TextWrapping = TextWrapping.Wrap,
         });
-        foot.Children.Add(Ui.DialogButton(L.T("ปิด"), true, (_, _) => win.Close()));
+        buttons.Children.Add(Ui.DialogButton(L.T("ปิด"), true, (_, _) => win.Close()));
         // ShowDialog blocks until the window closes. The Close button is the one created with
         // true.
         win.ShowDialog();

@@ -34,20 +34,20 @@ internal static class CompanyLayoutDialog
         System.Windows.Automation.AutomationProperties.SetAutomationId(layout, "CoLayout");
         // Many-to-one values arrive as [id, name]; a missing or false value gives 0, which matches
         // no layout.
-        int current = (values["external_report_layout_id"] as JsonArray)?[0]!.GetValue<int>() ?? 0;
+        int currentLayout = (values["external_report_layout_id"] as JsonArray)?[0]!.GetValue<int>() ?? 0;
         if (info["layouts"] is JsonArray layouts) foreach (JsonNode? l in layouts)
         {
             // A layout without a view_id gets the tag 0, which saving never sends.
             int id = (l?["view_id"] as JsonArray)?[0]!.GetValue<int>() ?? 0;
             var item = new ComboBoxItem { Content = l?["name"]?.GetValue<string>() ?? "?", Tag = id };
             layout.Items.Add(item);
-            if (id == current) layout.SelectedItem = item;
+            if (id == currentLayout) layout.SelectedItem = item;
         }
         body.Children.Add(layout);
 
         // ---- Colours ----------------------------------------------------
-        TextBox? primary = AddField(body, values, L.T("สีหลัก (เช่น #714B67)"), "primary_color", "CoPrimary");
-        TextBox? secondary = AddField(body, values, L.T("สีรอง"), "secondary_color", "CoSecondary");
+        TextBox primary = AddField(body, values, L.T("สีหลัก (เช่น #714B67)"), "primary_color", "CoPrimary");
+        TextBox secondary = AddField(body, values, L.T("สีรอง"), "secondary_color", "CoSecondary");
 
         // ---- Font -------------------------------------------------------
         body.Children.Add(Ui.Label(L.T("ฟอนต์ของรายงาน (ภาษาไทยใช้ฟอนต์ไทยสำรองให้อัตโนมัติ)")));
@@ -63,17 +63,17 @@ internal static class CompanyLayoutDialog
         }
         body.Children.Add(font);
 
-        TextBox? header = AddField(body, values, L.T("ข้อความใต้ชื่อบริษัท (tagline)"), "report_header", "CoHeader");
-        TextBox? footer = AddField(body, values, L.T("ข้อความท้ายกระดาษ"), "report_footer", "CoFooter");
+        TextBox header = AddField(body, values, L.T("ข้อความใต้ชื่อบริษัท (tagline)"), "report_header", "CoHeader");
+        TextBox footer = AddField(body, values, L.T("ข้อความท้ายกระดาษ"), "report_footer", "CoFooter");
 
         buttons.Children.Add(Ui.DialogButton(L.T("ยกเลิก"), false, (_, _) => w.Close()));
         buttons.Children.Add(Ui.DialogButton(L.T("บันทึก"), true, async (_, _) =>
         {
             var change = new JsonObject();
             // The layout is sent only when it is a real id that differs from the stored one.
-            if (layout.SelectedItem is ComboBoxItem pick && pick.Tag is int lid && lid != current && lid > 0)
-                change["external_report_layout_id"] = lid;
-            void same(string field, TextBox box)
+            if (layout.SelectedItem is ComboBoxItem pick && pick.Tag is int layoutId && layoutId != currentLayout && layoutId > 0)
+                change["external_report_layout_id"] = layoutId;
+            void sendIfEdited(string field, TextBox box)
             {
                 // Only fields the company record actually has are sent, and only when the box was
                 // edited: the box shows the stored text stripped of markup.
@@ -81,14 +81,14 @@ internal static class CompanyLayoutDialog
                 // An empty box is sent as false, which clears the field.
                 change[field] = box.Text.Trim().Length > 0 ? box.Text.Trim() : (JsonNode)false;
             }
-            same("primary_color", primary!);
-            same("secondary_color", secondary!);
-            same("report_header", header!);
-            same("report_footer", footer!);
+            sendIfEdited("primary_color", primary);
+            sendIfEdited("secondary_color", secondary);
+            sendIfEdited("report_header", header);
+            sendIfEdited("report_footer", footer);
             // The font is sent only when it changed; with nothing selected the stored font is left
             // alone.
-            if (font.SelectedItem is ComboBoxItem fo && fo.Tag is string ff && ff != currentFont)
-                change["font"] = ff;
+            if (font.SelectedItem is ComboBoxItem fontItem && fontItem.Tag is string fontKey && fontKey != currentFont)
+                change["font"] = fontKey;
             // The dialog closes only after the write succeeds; on failure it stays open with the
             // warning on top.
             try { await odoo.WriteCompanyAsync(company, change); w.Close(); }

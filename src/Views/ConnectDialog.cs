@@ -50,8 +50,8 @@ internal static class ConnectDialog
         var pass = new PasswordBox { Style = Ui.Style("PasswordField") };
         AutomationProperties.SetAutomationId(pass, "OdooPassword");
         body.Children.Add(pass);
-        var keep = new CheckBox { Content = L.T("จำรหัสผ่านไว้ในเครื่องนี้ (เข้ารหัสด้วยบัญชี Windows ของคุณ)"), IsChecked = true, Margin = new(0, 10, 0, 0) };
-        body.Children.Add(keep);
+        var rememberPassword = new CheckBox { Content = L.T("จำรหัสผ่านไว้ในเครื่องนี้ (เข้ารหัสด้วยบัญชี Windows ของคุณ)"), IsChecked = true, Margin = new(0, 10, 0, 0) };
+        body.Children.Add(rememberPassword);
         var name = Field("OdooName", L.T("ชื่อที่ใช้เรียก (ไม่บังคับ)"));
         var status = new TextBlock { TextWrapping = System.Windows.TextWrapping.Wrap, Margin = new(0, 10, 0, 0) };
         body.Children.Add(status);
@@ -65,9 +65,9 @@ internal static class ConnectDialog
             login.Text = c.Login;
             name.Text = c.Name;
             pass.Password = Secret.Open(c.SealedPassword) ?? "";
-            // Keep is ticked when a sealed password exists, or for a blank connection with no URL,
-            // so a new entry defaults to remembering.
-            keep.IsChecked = c.SealedPassword is not null || string.IsNullOrEmpty(c.Url);
+            // The password is remembered when a sealed one exists, or for a blank connection with no
+            // URL, so a new entry defaults to remembering.
+            rememberPassword.IsChecked = c.SealedPassword is not null || string.IsNullOrEmpty(c.Url);
         }
 
         // "ดึงรายชื่อ": ask the server which databases live on it, then offer them as choices.
@@ -140,8 +140,8 @@ internal static class ConnectDialog
                 // The URL is normalized only after a successful connect, and its trailing slash is
                 // dropped so it compares equal to saved entries.
                 conn.Url = OdooClient.NormalizeUrl(conn.Url).TrimEnd('/');
-                // Unticked keep stores null, which also makes the next Fill leave keep unticked.
-                conn.SealedPassword = keep.IsChecked == true ? Secret.Seal(pass.Password) : null;
+                // Unticked, it stores null, which also makes the next Fill leave it unticked.
+                conn.SealedPassword = rememberPassword.IsChecked == true ? Secret.Seal(pass.Password) : null;
                 // Same URL, database and login counts as the same connection: the old entry is
                 // replaced and the new one goes first. Saved URLs are compared without their
                 // trailing slash.

@@ -62,11 +62,10 @@ internal static class FormImage
             bmp.EndInit();
             original = bmp;
         }
-        // Despite the name, Bgr24 is a 24-bit colour format; it drops any alpha channel, which
-        // JPEG cannot store.
-        var gray = new FormatConvertedBitmap(original, PixelFormats.Bgr24, null, 0);
+        // Bgr24 drops any alpha channel, which JPEG cannot store.
+        var bgr = new FormatConvertedBitmap(original, PixelFormats.Bgr24, null, 0);
         var enc = new JpegBitmapEncoder { QualityLevel = 82 };
-        enc.Frames.Add(BitmapFrame.Create(gray));
+        enc.Frames.Add(BitmapFrame.Create(bgr));
         using var ms = new MemoryStream();
         enc.Save(ms);
         if (ms.Length > 3_000_000) throw new UserException(L.T("ภาพใหญ่เกินไป (เกิน 3 MB) — ลดความละเอียดของภาพสแกนก่อน"));

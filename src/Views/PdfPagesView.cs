@@ -29,7 +29,7 @@ internal sealed class PdfPagesView : ScrollViewer
     /// OCR results are cached per bitmap instance, so only the first click on a page pays for
     /// recognition. ShowAsync clears the cache together with the pages it belongs to.
     /// </summary>
-    private readonly Dictionary<BitmapSource, List<OcrLine>> read = [];
+    private readonly Dictionary<BitmapSource, List<OcrLine>> ocrCache = [];
 
     /// <summary>Fires with the word the operator clicked.</summary>
     public event Action<string>? TextClicked;
@@ -68,12 +68,12 @@ internal sealed class PdfPagesView : ScrollViewer
 
         try
         {
-            if (!read.TryGetValue(bmp, out var lines))
+            if (!ocrCache.TryGetValue(bmp, out var lines))
             {
                 // The wait cursor appears only when OCR actually has to run. The finally block
                 // resets it on every path.
                 Mouse.OverrideCursor = System.Windows.Input.Cursors.Wait;
-                read[bmp] = lines = await FormOcr.ReadAsync(bmp);
+                ocrCache[bmp] = lines = await FormOcr.ReadAsync(bmp);
             }
             // This picks the word whose box is nearest the click. Distance is zero anywhere inside
             // a box.
@@ -103,7 +103,7 @@ internal sealed class PdfPagesView : ScrollViewer
         var scroll = VerticalOffset;
 
         pages.Children.Clear();
-        read.Clear();
+        ocrCache.Clear();
         foreach (var bmp in bitmaps)
         {
             var img = new System.Windows.Controls.Image { Source = bmp, Width = PageWidth, Stretch = System.Windows.Media.Stretch.Uniform };

@@ -84,16 +84,15 @@ internal sealed class PreviewWindow : Window {
     private async Task RenderAsync() {
         status.Text = L.T("กำลังแสดงผล…");
         try {
-            // This local list hides the field, so this.pages below refers to the StackPanel.
-            var pages = await RenderPagesAsync(path, 1.5);
-            foreach (var bmp in pages) {
-                this.pages.Children.Add(new Border {
+            var bitmaps = await RenderPagesAsync(path, 1.5);
+            foreach (var bmp in bitmaps) {
+                pages.Children.Add(new Border {
                     Margin = new Thickness(0, 0, 0, 16), Background = System.Windows.Media.Brushes.White,
                     Effect = new DropShadowEffect { BlurRadius = 10, ShadowDepth = 1, Opacity = 0.25 },
                     Child = new Image { Source = bmp, Width = PageWidth, Stretch = System.Windows.Media.Stretch.Uniform }
                 });
             }
-            status.Text = L.F("{0} หน้า", pages.Count);
+            status.Text = L.F("{0} หน้า", bitmaps.Count);
         } catch (Exception ex) {
             Log.Error("preview", ex);
             status.Text = L.F("แสดงผลไม่ได้ ({0}) — กด \"เปิดในโปรแกรมอ่าน PDF\"", ex.Message);

@@ -340,7 +340,7 @@ internal sealed class StandardReportWindow : Window
     {
         // Elements that print data through t-field, t-out or t-esc get the accent colour, so
         // fields stand out from static markup.
-        var hasInner = n.Attrs.Keys.Any(k => k is "t-field" or "t-out" or "t-esc");
+        var printsField = n.Attrs.Keys.Any(k => k is "t-field" or "t-out" or "t-esc");
         // Spaces are removed before matching, so "display: none" counts as hidden as well. The
         // node is then shown faded instead of removed, so it can still be selected.
         var hidden = n.Attrs.TryGetValue("style", out var s) && s.Replace(" ", "").Contains("display:none");
@@ -349,7 +349,7 @@ internal sealed class StandardReportWindow : Window
         panel.Children.Add(new TextBlock
         {
             Text = n.Label,
-            Foreground = hasInner ? Ui.Res("OdooBrush") : Ui.Res("TextBrush"),
+            Foreground = printsField ? Ui.Res("OdooBrush") : Ui.Res("TextBrush"),
             VerticalAlignment = VerticalAlignment.Center,
             MaxWidth = 420, TextTrimming = TextTrimming.CharacterEllipsis
         });
@@ -433,8 +433,8 @@ internal sealed class StandardReportWindow : Window
         });
 
         Section(L.T("เพิ่มฟิลด์หรือข้อความ"));
-        var record = parts?.RecordVar ?? "o";
-        var path = Box(record + ".", "StdFieldPath", L.T("ฟิลด์ เช่น ") + record + ".partner_id.vat");
+        var recordVar = parts?.RecordVar ?? "o";
+        var path = Box(recordVar + ".", "StdFieldPath", L.T("ฟิลด์ เช่น ") + recordVar + ".partner_id.vat");
         var pick = new Button { Content = L.T("เลือกฟิลด์…"), Style = Ui.Style("BaseButton"), Margin = new Thickness(0, 6, 0, 0), HorizontalAlignment = HorizontalAlignment.Left };
         pick.Click += async (_, _) =>
         {
@@ -446,7 +446,7 @@ internal sealed class StandardReportWindow : Window
                     x => x.Label, x => x.Name);
                 // A many2one field is printed through its display_name, so a picked partner_id
                 // becomes o.partner_id.display_name, assuming the record variable is "o".
-                if (f is not null) path.Text = record + "." + f.Name + (f.Type == "many2one" ? ".display_name" : "");
+                if (f is not null) path.Text = recordVar + "." + f.Name + (f.Type == "many2one" ? ".display_name" : "");
             }
             catch (Exception ex) { Fail(ex); }
         };
@@ -454,8 +454,8 @@ internal sealed class StandardReportWindow : Window
         var label = Box("", "StdFieldLabel", L.T("คำนำหน้า (ไม่บังคับ) เช่น เลขผู้เสียภาษี:"));
         var format = new ComboBox { Height = 28, Margin = new Thickness(0, 6, 0, 0) };
         format.Items.Add(new ComboBoxItem { Content = L.T("รูปแบบตาม Odoo"), Tag = "" });
-        foreach (var (tag, rule) in Names.Formats.Where(f => f.Code != "text"))
-            format.Items.Add(new ComboBoxItem { Content = rule, Tag = tag });
+        foreach (var (code, name) in Names.Formats.Where(f => f.Code != "text"))
+            format.Items.Add(new ComboBoxItem { Content = name, Tag = code });
         format.SelectedIndex = 0;
         actions.Children.Add(format);
         var where = Positions();
@@ -620,8 +620,8 @@ internal sealed class StandardReportWindow : Window
         {
             // With no sample record selected, an empty id list is sent, and the server picks what
             // to render.
-            var record = (recordBox.SelectedItem as ComboBoxItem)?.Tag is int id ? new[] { id } : Array.Empty<int>();
-            var pdf = await odoo.PatchPreviewAsync(report.Id, record, key, ops, cts.Token);
+            var recordIds = (recordBox.SelectedItem as ComboBoxItem)?.Tag is int id ? new[] { id } : Array.Empty<int>();
+            var pdf = await odoo.PatchPreviewAsync(report.Id, recordIds, key, ops, cts.Token);
             // The server call may finish after a newer preview has started. Checking the local
             // token here drops that stale PDF instead of showing it over the newer one.
             if (cts.IsCancellationRequested) return;
