@@ -64,7 +64,7 @@ internal static class SelfTest
             // This accepts either a rejection (null) or a non-empty result. An empty string is the
             // only outcome that fails.
             Check(License.NormalizeSn("rd-abcd-efgh") is null or { Length: > 0 }, "SN input is normalised");
-            Library_();
+            EnglishAndModules();
             await ActivationAsync();
             Model_();
             Canvas_();
@@ -98,7 +98,7 @@ internal static class SelfTest
 
     /// <summary>The English table is complete, and the Odoo module zips carry
     /// what each version needs.</summary>
-    private static void Library_()
+    private static void EnglishAndModules()
     {
         int texts = L.Count;
         Check(texts > 480, $"English table: {texts} texts");
@@ -236,7 +236,7 @@ internal static class SelfTest
         Check(j3.Contains("\"copies\"") && j3.Contains("\"offset_x\": 1.5") && j3.Contains("\"print\": true")
               && j3.Contains("\"sections\": true") && j3.Contains("\"by\": \"line.product_id\"")
               && j3.Contains("\"groups\": \"1,4,5,2,1\"") && j3.Contains("\"count\": 13"), "R3 JSON names");
-        // R4 — an analysis design, named the way the module reads it.
+        // An analysis design, named the way the module reads it.
         string j4 = Templates.BlankAnalysis().ToJson();
         Check(j4.Contains("\"kind\": \"analysis\"") && j4.Contains("\"rows\": {") && j4.Contains("\"measures\": [")
               && j4.Contains("\"chart\": \"bar\"") && j4.Contains("\"label_width\": 100")
@@ -340,16 +340,15 @@ internal static class SelfTest
         Check(!ReferenceEquals(page.HitTest(new Point(b.X + b.Width / 2, b.Y + b.Height / 2)), item),
               "a hidden item is not clicked");
         item.DesignerHidden = null;
-        var again = d.Items.Where(i => i.Type == "field").Skip(1).First();
-        item.Group = again.Group = "g1";
+        var secondField = d.Items.Where(i => i.Type == "field").Skip(1).First();
+        item.Group = secondField.Group = "g1";
         page.Design = d;
         page.Select([]);
-        var clk = new R6Probe(page);
         // The click goes through the page's own ClickAt rather than HitTest, so the group
         // expansion is exercised.
-        clk.Click(new Point(b.X + b.Width / 2, b.Y + b.Height / 2));
-        Check(page.Selection.Contains(item) && page.Selection.Contains(again), "a click selects the whole group");
-        item.Group = again.Group = null;
+        page.ClickAt(new Point(b.X + b.Width / 2, b.Y + b.Height / 2));
+        Check(page.Selection.Contains(item) && page.Selection.Contains(secondField), "a click selects the whole group");
+        item.Group = secondField.Group = null;
         var inline = new ReportDesign { Name = "r6", Model = "account.move", Items = [
             new() { Type = "field", Value = "o.amount_total",
                 VisibleIf = "o.amount_total", StyleIf = new StyleIf { When = "o.amount_total < 0", Color = "#C00000", Bold = true },
@@ -366,8 +365,6 @@ internal static class SelfTest
               && ReportDesign.FromJson(ji).ToJson() == ji,
             "R6 JSON: conditions, line styles, sub-table, uploaded image, wrapping column (round trip)");
     }
-
-    private sealed class R6Probe(PageView page) { public void Click(Point p) => page.ClickAt(p); }
 
     /// <summary>
     /// Keys are sorted with the ordinal comparer and numbers are printed as round-trip doubles in
@@ -598,7 +595,7 @@ internal static class SelfTest
         }
     }
 
-    /// <summary>R6: the invoice with a watermark, a print date, picture, box, oval, totals and a sub-table, and real
+    /// <summary>The invoice with a watermark, a print date, picture, box, oval, totals and a sub-table, and real
     /// numbers for the preview — plus what the module answers when one expression is wrong (not as a file, as a message).</summary>
     private static async System.Threading.Tasks.Task ToolsAsync(OdooClient odoo)
     {
@@ -631,16 +628,16 @@ internal static class SelfTest
             // With no records, FirstOrDefault gives 0.
             var sample = await odoo.SampleValuesAsync(design, ids.FirstOrDefault());
             var items = sample?["items"] as JsonObject;
-            // broken holds the index of the item whose value is o.partner_id.name; its sample
+            // partnerName holds the index of the item whose value is o.partner_id.name; its sample
             // value must come back non-empty.
-            int broken = design.Items.FindIndex(i => i.Value == "o.partner_id.name");
-            bool shown = items != null && broken >= 0 && items[broken.ToString()]?.ToString() is { Length: > 0 };
+            int partnerName = design.Items.FindIndex(i => i.Value == "o.partner_id.name");
+            bool shown = items != null && partnerName >= 0 && items[partnerName.ToString()]?.ToString() is { Length: > 0 };
             // Exactly one error is expected, pointing at the last item, the one just added with
             // o.no_such_field.
             bool rejected = (sample?["errors"] as JsonArray)?.Count == 1
                             && sample!["errors"]![0]!["item"]!.GetValue<int>() == design.Items.Count - 1;
             Check(shown && rejected,
-                $"real data for the canvas: {items?[broken.ToString()]}, the broken expression found");
+                $"real data for the canvas: {items?[partnerName.ToString()]}, the broken expression found");
         }
         catch (Exception e) { Check(false, "R6 in Odoo: " + Errors.Describe(e)); }
     }
@@ -664,8 +661,8 @@ internal static class SelfTest
         Check((await odoo.InfoAsync())?["can_design"]?.GetValue<bool>() == true, "the admin may design");
     }
 
-    /// <summary>R3: a printed form behind the text (original and copy carry the same lines) and groups of boxes;
-    /// a bad form is reported as what it is; copies = 1 is untouched from before.</summary>
+    /// <summary>A printed form behind the text (original and copy carry the same lines) and groups of boxes;
+    /// the withholding tax certificate in two copies.</summary>
     private static async System.Threading.Tasks.Task FormsAsync(OdooClient odoo)
     {
         // A small blank image stands in for a scanned form.
@@ -702,15 +699,15 @@ internal static class SelfTest
         // nothing is logged.
         if (wht != null && pays.Count > 0)
         {
-            var inWht = await odoo.PreviewAsync(wht.Design, [pays[0].Id]);
+            var whtPdf = await odoo.PreviewAsync(wht.Design, [pays[0].Id]);
             string whtPath = Path.Combine(PreviewWindow.Folder, "selftest-r3-wht.pdf");
-            File.WriteAllBytes(whtPath, inWht);
+            File.WriteAllBytes(whtPath, whtPdf);
             Check((await PreviewWindow.RenderPagesAsync(whtPath, 1)).Count == 2, "50 ทวิ: copy 1 and copy 2");
         }
     }
 
     /// <summary>
-    /// R2: the selftest database is not typical, so the report is taken apart on
+    /// The selftest database is not typical, so the report is taken apart on
     /// whatever there is — the invoice, which every localisation still prints.
     /// </summary>
     private static async System.Threading.Tasks.Task StandardAsync(OdooClient odoo)
@@ -749,10 +746,10 @@ internal static class SelfTest
             "outline with unsaved changes");
 
         // Fields and words added around the invoice date.
-        var repeated = changed.First(n => n.Attrs.GetValueOrDefault("name") == "invoice_date");
-        ops.Add(PatchOps.Field(repeated, "o.partner_id.vat", "เลขผู้เสียภาษี:", "after", null));
-        ops.Add(PatchOps.Field(repeated, "o.invoice_date", "วันที่ (พ.ศ.):", "after", "date_th"));
-        ops.Add(PatchOps.Words(repeated, "OBRD-R2", "before"));
+        var dateNode = changed.First(n => n.Attrs.GetValueOrDefault("name") == "invoice_date");
+        ops.Add(PatchOps.Field(dateNode, "o.partner_id.vat", "เลขผู้เสียภาษี:", "after", null));
+        ops.Add(PatchOps.Field(dateNode, "o.invoice_date", "วันที่ (พ.ศ.):", "after", "date_th"));
+        ops.Add(PatchOps.Words(dateNode, "OBRD-R2", "before"));
 
         // The preview writes nothing to the database.
         var recs = await odoo.RecordsAsync("account.move", "", 1, OdooClient.PrintableDomain("account.move"));
@@ -794,7 +791,6 @@ internal static class SelfTest
 
         int company = await odoo.CompanyIdAsync();
         var layout = await odoo.CompanyLayoutAsync(company);
-        saved = layout["layouts"] as JsonArray;
-        Check(saved is { Count: > 0 } && layout["values"] is JsonObject, "company document layout");
+        Check(layout["layouts"] is JsonArray { Count: > 0 } && layout["values"] is JsonObject, "company document layout");
     }
 }
