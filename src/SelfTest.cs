@@ -159,7 +159,7 @@ internal static class SelfTest
         // Every template file keeps every setting through the app. The canonical
         // order makes objects comparable whatever key order a template file has.
         var asm = System.Reflection.Assembly.GetExecutingAssembly();
-        foreach (var res in asm.GetManifestResourceNames().Where(n => n.StartsWith("GalroRio.Templates.")))
+        foreach (var res in asm.GetManifestResourceNames().Where(n => n.StartsWith(Templates.TemplatePrefix)))
         {
             using var s = asm.GetManifestResourceStream(res)!;
             string original = new StreamReader(s).ReadToEnd();
@@ -168,7 +168,7 @@ internal static class SelfTest
             // ToJson, such as defaults, do not count as lost.
             string? lost = Lost(JsonNode.Parse(original)!, JsonNode.Parse(back)!, "");
             Check(lost == null,
-                $"{res[23..^5]}: the app keeps every setting" + (lost == null ? "" : " — lost " + lost));
+                $"{res[Templates.TemplatePrefix.Length..^5]}: the app keeps every setting" + (lost == null ? "" : " — lost " + lost));
         }
         var bl = all.First(t => t.Key == "19-product-labels").Design;
         Check(bl.Labels != null && Math.Abs(bl.PageSize.Width - 70) < 0.01

@@ -48,7 +48,7 @@ internal static class Templates
         return items;
     }
 
-    private const string TemplatePrefix = "GalroRio.Templates.";
+    internal const string TemplatePrefix = "GalroRio.Templates.";
 
     /// <summary>เทมเพลตของฉัน (ผู้ใช้บันทึกไว้)</summary>
     public static string MineFolder => Paths.Of("templates");
