@@ -5,7 +5,7 @@ using System.Text.Json.Nodes;
 
 namespace GalroRio.Data;
 
-/// <summary>Eine Vorlage aus der Bibliothek.</summary>
+/// <summary>A template from the library.</summary>
 internal sealed record LibraryTemplate(string Key, string Name, string NameEn, string Model, string MinApp, bool Bundled,
     GalroRio.Model.ReportDesign Design);
 
@@ -23,8 +23,8 @@ internal static class Library
     }
 
     /// <summary>
-    /// Holt die Bibliothek vom Server und legt sie im Cache ab; ist der Server nicht erreichbar,
-    /// gilt der Cache. <c>Online</c> sagt, ob die Liste frisch vom Server kam.
+    /// Fetches the library from the server and caches it; when the server can't be reached, the
+    /// cache counts. <c>Online</c> says whether the list came fresh from the server.
     /// </summary>
     public static async Task<(List<LibraryTemplate> Items, bool Online)> GetAsync(CancellationToken ct = default)
     {
@@ -49,7 +49,7 @@ internal static class Library
         return (json == null ? new List<LibraryTemplate>() : Parse(json), online);
     }
 
-    /// <summary>Vorlagen, die eine neuere Programmversion verlangen, werden übersprungen; fehlerhafte ebenso.</summary>
+    /// <summary>Templates that ask for a newer program version are skipped; so are broken ones.</summary>
     public static List<LibraryTemplate> Parse(string json)
     {
         var list = new List<LibraryTemplate>();

@@ -431,14 +431,14 @@ internal sealed class OdooClient : IDisposable
 
     public async Task<JsonObject> CompanyLayoutAsync(int companyId, CancellationToken ct = default)
     {
-        var fonts = await ExecuteAsync("res.company", "fields_get", [], new JsonObject
+        var companyFields = await ExecuteAsync("res.company", "fields_get", [], new JsonObject
         {
             ["attributes"] = new JsonArray("type", "selection"),
         }, ct);
         // Only layout fields that exist on this server's res.company are requested. Reading a
         // field that does not exist would make the whole read fail. If fields_get returned
         // nothing, no fields are requested.
-        var existing = CompanyLayoutFields.Where(f => fonts is JsonObject o && o.ContainsKey(f)).ToArray();
+        var existing = CompanyLayoutFields.Where(f => companyFields is JsonObject o && o.ContainsKey(f)).ToArray();
         var rows = await ExecuteAsync("res.company", "read", [new JsonArray((JsonNode)companyId)], new JsonObject
         {
             ["fields"] = new JsonArray(existing.Select(f => (JsonNode)f).ToArray()),
@@ -450,7 +450,7 @@ internal sealed class OdooClient : IDisposable
         return new JsonObject
         {
             ["values"] = rows?[0]?.DeepClone(),
-            ["fonts"] = fonts?["font"]?["selection"]?.DeepClone(),
+            ["fonts"] = companyFields?["font"]?["selection"]?.DeepClone(),
             ["layouts"] = layouts?.DeepClone(),
         };
     }

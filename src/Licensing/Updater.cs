@@ -11,7 +11,7 @@ public static class Updater
     private static readonly HttpClient http = new() { Timeout = TimeSpan.FromMinutes(15) };
     private static readonly Uri Site = new("https://reports.example/");
 
-    /// <summary>Der Kind der Installation dieses laufenden Programms, gemessen an seinem Pfad.</summary>
+    /// <summary>How this running program is installed, judged by its path.</summary>
     public static InstallKind Installed(string? exe = null)
     {
         string Dir(Environment.SpecialFolder f) => Environment.GetFolderPath(f).TrimEnd('\\') + "\\";
@@ -23,11 +23,11 @@ public static class Updater
         return InstallKind.None;
     }
 
-    /// <summary>Nur HTTPS-Adressen des eigenen Servers gelten als Quelle für Downloads.</summary>
+    /// <summary>Only HTTPS addresses on the program's own server count as a download source.</summary>
     public static bool TrustedUrl(string url) =>
         Uri.TryCreate(url, UriKind.Absolute, out var u) && u.Scheme == Uri.UriSchemeHttps && string.Equals(u.Host, Site.Host, StringComparison.OrdinalIgnoreCase);
 
-    /// <summary>Lädt die Installationsdatei herunter und prüft sie bündig, ehe jemand sie ausführt.</summary>
+    /// <summary>Downloads the installer and checks it before anyone runs it.</summary>
     public static async Task<string> DownloadAsync(UpdateInfo update, IProgress<double>? progress, CancellationToken ct)
     {
         if (!TrustedUrl(update.Url))
@@ -54,7 +54,7 @@ public static class Updater
             }
         }
 
-        // Größe und Kopf nachsehen — was dabei ankam, wird nicht ausgeführt.
+        // Check the size and the header; what arrived is not run.
         var size = new FileInfo(path).Length;
         bool headerOk;
         using (var stream = File.OpenRead(path))
@@ -67,10 +67,10 @@ public static class Updater
         return path;
     }
 
-    /// <summary>Startet das Setup im Hintergrund; <c>true</c> heißt: „kommt — diesen Prozess ruhig beenden".</summary>
+    /// <summary>Starts the setup in the background; <c>true</c> means "it is coming — this process may end".</summary>
     /// <returns>
-    /// Muss das Setup erst Admin-Rechte anfragen, wird gewartet, bis eine weitere Instanz läuft
-    /// oder das Setup endet; dann zählt sein Exit-Code.
+    /// When the setup must first ask for admin rights, this waits until another instance runs or
+    /// the setup ends; then its exit code counts.
     /// </returns>
     public static async Task<bool> RunInstallerAsync(string path, InstallKind kind)
     {
@@ -102,8 +102,8 @@ public static class Updater
     }
 
     /// <summary>
-    /// Wartet ein Aufrufer auf den gestarteten Installer? Nur, wenn der per <c>/ALLUSERS</c>
-    /// Admin-Rechte will und wir nicht ohnehin schon eleviert sind.
+    /// Does a caller wait for the started installer? Only when it wants admin rights through
+    /// <c>/ALLUSERS</c> and this process is not elevated already.
     /// </summary>
     public static bool WaitsForAdmin(InstallKind kind, bool elevated) => kind == InstallKind.AllUsers && !elevated;
 
