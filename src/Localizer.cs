@@ -39,8 +39,8 @@ public static class L
 
     static Dictionary<string, string> Table => table ??= Build();
 
-    // Reflection over the partial classes: adding a group is one more
-    // `static (string, string)[] X` in a new file with no registration step to forget.
+    // Reflection over EnglishStrings: adding a group is one more `static (string, string)[] X`
+    // field there, with no registration step to forget.
     static Dictionary<string, string> Build()
     {
         var d = new Dictionary<string, string>(StringComparer.Ordinal);

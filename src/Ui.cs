@@ -134,7 +134,7 @@ internal static class Ui
 
     public static TextBlock Label(string text) => new()
     {
-        Text = text, Style = (Style)Application.Current.Resources["Label"], Margin = new Thickness(0, 8, 0, 3),
+        Text = text, Style = Style("Label"), Margin = new Thickness(0, 8, 0, 3),
     };
 
     /// A decimal quantity — InvariantCulture so "1.5" doesn't parse as 15.

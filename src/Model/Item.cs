@@ -30,10 +30,7 @@ internal sealed class Item
     public const string Signature = "signature";
     public const string BillPay = "billpay";
 
-    /// <summary>
-    /// Default matches the Text constant.
-    /// </summary>
-    public string Type { get; set; } = "text";
+    public string Type { get; set; } = Text;
 
     public double X { get; set; }
     public double Y { get; set; }

@@ -57,13 +57,13 @@ static class FormOcr {
 /// <summary>Top-down BGRA pixels.</summary>
 public readonly record struct Bgra(byte[] Pixels, int Width, int Height, int Stride);
 
-/// <summary>A recognised word with the pixels each character covers, so the
-/// operator can be pointed at the exact token the agent saw.</summary>
+/// <summary>A recognised word with the pixels each character covers, so a part
+/// of it can be pointed at.</summary>
 public sealed record OcrWord(Rect Bounds, string Text, float Confidence, double[] CharX) {
-  /// <summary>Pixels of the slice Text[start..start+length) for the
-  /// highlighter. CharX holds each character's pixel position; the gap to a
-  /// neighbouring letter, digit or space is split in half, and the gap to
-  /// any other character goes wholly to this one.</summary>
+  /// <summary>Pixels of the slice Text[start..start+length). CharX holds each
+  /// character's pixel position; the gap to a neighbouring letter, digit or
+  /// space is split in half, and the gap to any other character goes wholly
+  /// to this one.</summary>
   public Rect Span(int start, int length) {
     // The requested range is clamped into Text. An empty or inverted range gives Rect.Empty.
     var end = Math.Min(start + length, Text.Length);
