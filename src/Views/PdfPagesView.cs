@@ -16,8 +16,8 @@ namespace GalroRio.Views;
 internal sealed class PdfPagesView : ScrollViewer
 {
     /// <summary>
-    /// The page borders are the only children, and both width-refresh loops rely on finding each
-    /// page as an Image inside a Border.
+    /// The page borders are the only children, and the width refresh relies on finding each page
+    /// as an Image inside a Border.
     /// </summary>
     private readonly StackPanel pages = new()
     {
@@ -43,11 +43,7 @@ internal sealed class PdfPagesView : ScrollViewer
         AutomationProperties.SetAutomationId(this, "PdfPages");
         // Page widths follow the viewport, so every page is resized whenever the view changes
         // size.
-        SizeChanged += (_, _) =>
-        {
-            foreach (var border in pages.Children.OfType<Border>())
-                if (border.Child is System.Windows.Controls.Image image) image.Width = PageWidth;
-        };
+        SizeChanged += OnSizeChanged;
     }
 
     /// <summary>
@@ -122,7 +118,7 @@ internal sealed class PdfPagesView : ScrollViewer
         Dispatcher.BeginInvoke(() => ScrollToVerticalOffset(scroll), System.Windows.Threading.DispatcherPriority.Loaded);
     }
 
-    private void On_SizeChanged(object _, SizeChangedEventArgs e)
+    private void OnSizeChanged(object _, SizeChangedEventArgs e)
     {
         foreach (var border in pages.Children.OfType<Border>())
             if (border.Child is System.Windows.Controls.Image image) image.Width = PageWidth;
