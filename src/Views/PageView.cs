@@ -448,7 +448,7 @@ sealed class PageView : Canvas
             case "checkbox":
             {
                 // Without sample data the box shows ticked; with it, the sample decides.
-                bool ticked = !(Samples != null) || (Samples.TryGetValue(design.Items.IndexOf(it), out var cv) && cv == "1");
+                bool ticked = Samples == null || (Samples.TryGetValue(design.Items.IndexOf(it), out var cv) && cv == "1");
                 v = new Border
                 {
                     Width = b.Width, Height = b.Height, BorderBrush = Brushes.Black,
